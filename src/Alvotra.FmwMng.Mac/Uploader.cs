@@ -703,7 +703,7 @@ namespace Alvotra.FirmwareManager
             if (SendReceiveData(BProtocolCommandType.BPROT_MSG_STATUSINFO, null, out var infoBytes, out var state) < 0 || state != BProtocolState.BPROT_MSG_SUCCESS)
                 throw new Exception($"Invalid state {state}");
 
-            bprot.Marshal(infoBytes, out var info);
+            bprot.Marshal(infoBytes, out BPROT_STATUSINFO info);
 
             var stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
 
@@ -856,19 +856,19 @@ namespace Alvotra.FirmwareManager
             int bytesRead = _serialPort.Read(buffer, 0, buffer.Length);
             if (bytesRead <= 0)
                 return bytesRead;
-            p1.Marshal(buffer, out var p1Chars);
+            p1.Marshal(buffer, out p1.P1_LABEL p1Chars);
 
             var p1HeaderData = new byte[p1.sizeof_P1_HEADER];
             bytesRead = _serialPort.Read(p1HeaderData, 0, p1HeaderData.Length);
             if (bytesRead <= 0)
                 return bytesRead;
-            p1.Marshal(p1HeaderData, out var p1Header);
+            p1.Marshal(p1HeaderData, out p1.P1_HEADER p1Header);
 
             var bprotHeaderData = new byte[bprot.sizeof_BPROT_HEADER];
             bytesRead = _serialPort.Read(bprotHeaderData, 0, bprotHeaderData.Length);
             if (bytesRead <= 0)
                 return bytesRead;
-            bprot.Marshal(bprotHeaderData, out var bprotHeader);
+            bprot.Marshal(bprotHeaderData, out BPROT_HEADER bprotHeader);
 
             receivedData = new byte[bprotHeader.datalen];
 

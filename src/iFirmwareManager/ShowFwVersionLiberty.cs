@@ -1,7 +1,5 @@
-using SharedControls;
 using AppKit;
 using CoreGraphics;
-using DataModeler.SalutePlatform;
 using Alvotra.FirmwareManager;
 using Alvotra.FirmwareManager.Core.Communication;
 using Foundation;

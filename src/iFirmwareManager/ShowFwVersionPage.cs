@@ -1,7 +1,5 @@
-using SharedControls;
 using AppKit;
 using CoreGraphics;
-using DataModeler.SalutePlatform;
 using Alvotra.FirmwareManager;
 using Foundation;
 using System;

@@ -44,11 +44,11 @@ namespace iFirmwareManager
 			int y = 350;
 			NSButton rb = new NSButton();
 			rb.SetButtonType(NSButtonType.Radio);
-			rb.Tag = (int)Alvotra.FirmwareManager.Engine.Action.WriteFirmware;
+			rb.Tag = (int)Alvotra.FirmwareManager.Engine.Action.WriteFirmwareFreedom;
 			rb.Title = "Freedom firmware update (free)";
 			rb.Frame = new CGRect(20, y, 500, 25);
 			rb.Activated += OnActivated;
-			rb.State = Alvotra.FirmwareManager.Engine.SelectedAction == Alvotra.FirmwareManager.Engine.Action.WriteFirmware ? NSCellStateValue.On : NSCellStateValue.Off;
+			rb.State = Alvotra.FirmwareManager.Engine.SelectedAction == Alvotra.FirmwareManager.Engine.Action.WriteFirmwareFreedom ? NSCellStateValue.On : NSCellStateValue.Off;
 			rb.Identifier = string.Format("X_RB_{0}", i++);
 			View.AddSubview(rb);
 			y -= 30;

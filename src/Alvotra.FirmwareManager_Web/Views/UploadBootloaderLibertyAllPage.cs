@@ -75,7 +75,7 @@ namespace iFirmwareManager
             PageTools.RemoveAllDynamicControls(this);
 
             // Populate version information
-            LabelVersion.StringValue = String.Format("Version {0}", EngineMac.CurrentVersion(FirmwareType.Dive));
+            LabelVersion.StringValue = String.Format("Version {0}", EngineMac.CurrentVersion(2));
             LabelPageHeader.StringValue = "Upload bootloader to the CCR Liberty";
             if (Engine.SelectedProduct == null) return;
 
@@ -127,7 +127,7 @@ namespace iFirmwareManager
         {
             ComPortTools.Uploader.PingLiberty();
 
-            if (Engine.LibertyMultipleUpload.HasValue && Engine.LibertyMultipleUpload > MultipleUpload.HS)
+            if (Engine.LibertyMultipleUpload.HasValue && Engine.LibertyMultipleUpload > Alvotra.FirmwareManager.Core.Communication.LibertyMultipleUploadType.OneHandset)
             {
                 ComPortTools.Uploader.EnableRouting("1.0");
                 Engine.SelectAction(Engine.Action.WriteBootloaderLibertyHs);

@@ -6,7 +6,6 @@ using ObjCRuntime;
 using Foundation;
 using System.IO;
 
-using ComPortTools;
 using Alvotra.FirmwareManager;
 
 namespace iFirmwareManager

@@ -23,7 +23,7 @@ namespace iFirmwareManager
                         if (Engine.IsInternet)
                         {
                             Engine.DownloadProducts(ApplicationSettings.Current.ProductsUrl);
-                            if (!Engine.UpdateShown && Utils.CompareMacVersions(EngineMac.CurrentVersion(EngineMac.Device.Mac), EngineMac.LatestVersion.Version))
+                            if (!Engine.UpdateShown && Utils.CompareMacVersions(EngineMac.CurrentVersion(3), EngineMac.LatestVersion.Version))
                             {
                                 if (Engine.products == null)
                                     Engine.ReadProducts();
@@ -145,7 +145,7 @@ namespace iFirmwareManager
                         if (Engine.SelectedAction == Engine.Action.WriteFirmwareLibertyCu && BootloaderLibertyIsOld(ComPortTools.Uploader))
                             tabVC.SelectedTabViewItemIndex = (nint)PageType.ShowBootloaderVersionLiberty;
 
-                        if (Engine.SelectedAction == Engine.Action.ShowFWVersion)
+                        if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom)
                             tabVC.SelectedTabViewItemIndex = (nint)PageType.ShowFwVersion;
                         else if (Engine.SelectedAction == Engine.Action.WriteLicence)
                             tabVC.SelectedTabViewItemIndex = (nint)PageType.ShowLicense;
@@ -165,7 +165,7 @@ namespace iFirmwareManager
                         tabVC.SelectedTabViewItemIndex = (nint)PageType.ShowLicense2;
                     else if (Engine.SelectedAction == Engine.Action.WriteFirmwareLibertyCu)
                         tabVC.SelectedTabViewItemIndex = (nint)PageType.ShowFwVersionLiberty;
-                    else if (Engine.SelectedAction == Engine.Action.ShowFWVersion)
+                    else if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom)
                         tabVC.SelectedTabViewItemIndex = (nint)PageType.ShowFwVersion;
                     else
                         tabVC.SelectedTabViewItemIndex = (nint)PageType.ChooseCurrentProduct;
@@ -403,8 +403,8 @@ namespace iFirmwareManager
                             }
                             switch (p.ProductType)
                             {
-                                case ProductType.S:
-                                case ProductType.V:
+                                case ProductType.FD:
+                                case ProductType.FD3:
                                     Engine.SelectAction(Engine.Action.WriteFirmwareFreedom);
                                     tabVC.SelectedTabViewItemIndex = (nint)PageType.ChooseAction;
                                     return;
@@ -430,7 +430,7 @@ namespace iFirmwareManager
         private static void UploadOrConnectDevice(NSViewController tabViewController, PageType currentPage)
         {
             var tabVC = tabViewController as TabViewController;
-            if (Engine.SelectedAction == Engine.Action.ShowFWVersion || Engine.SelectedAction == Engine.Action.WriteLicence)
+            if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom || Engine.SelectedAction == Engine.Action.WriteLicence)
             {
                 if (ComPortTools.SelectComPort(ComPortTools.Uploader, out DeviceType t))
                     tabVC.SelectedTabViewItemIndex = (nint)PageType.ShowFwVersion;

@@ -56,7 +56,7 @@ namespace iFirmwareManager
                 PageTools.RemoveAllDynamicControls(this);
 
                 LabelVersion.StringValue = string.Format(
-                    "Version {0}", EngineMac.CurrentVersion((int)EngineMac.XmlVersionFormat.Short));
+                    "Version {0}", EngineMac.CurrentVersion(2));
 
                 if (Engine.SelectedProduct == null)
                 {

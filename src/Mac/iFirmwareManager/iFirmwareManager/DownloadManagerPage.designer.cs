@@ -123,7 +123,7 @@ namespace iFirmwareManager
 			Logger.InfoFormat (78249, "{0} is starting", file);
 			try {
 				var rights = AuthorizationFlags.Defaults;
-				using (Authorization authorization = Authorization.Create (rights)) {
+				using (Security.Authorization authorization = Security.Authorization.Create (rights)) {
 					string filename = new FileInfo(file).FullName;
 
 					string[] arguments = new string[] { filename };

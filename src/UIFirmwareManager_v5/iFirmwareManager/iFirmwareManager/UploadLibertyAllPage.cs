@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using Alvotra.FirmwareManager;
-using Alvotra.UploadSoftware;
 using Foundation;
 using AppKit;
 using CoreGraphics;
@@ -70,7 +69,7 @@ namespace iFirmwareManager
 
             PageTools.RemoveAllDynamicControls(this);
 
-            LabelVersion.StringValue = string.Format("Version {0}", EngineMac.CurrentVersion(UploadSoftwareType.FirmwareManager));
+            LabelVersion.StringValue = string.Format("Version {0}", EngineMac.CurrentVersion(2));
             LabelPageHeader.StringValue = "Upload firmware to the CCR Liberty";
             NextButton.Title = "Finish";
 
@@ -125,7 +124,7 @@ namespace iFirmwareManager
             // Multiple
             if (Engine.LibertyMultipleUpload.HasValue)
             {
-                if (Engine.LibertyMultipleUpload.Value > 1)
+                if ((int)Engine.LibertyMultipleUpload.Value > 1)
                 {
                     ComPortTools.Uploader.EnableRouting("1.0");
                     Engine.SelectAction(Engine.Action.WriteFirmwareLibertyHs);

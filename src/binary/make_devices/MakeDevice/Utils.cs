@@ -143,7 +143,7 @@ namespace Alvotra.FirmwareManager
         /// </summary>
         /// <param name="released">Data i czas</param>
         /// <returns>String z datê w postaci sformatowanej</returns>
-        public static string GetFwDateTime(DateTime? released)
+        public static string GetFwDateTime(this DateTime? released)
         {
             if (!released.HasValue)
             {
@@ -158,7 +158,7 @@ namespace Alvotra.FirmwareManager
         /// </summary>
         /// <param name="timestamp">Data i czas w postaci Unix Timestamp</param>
         /// <returns>String z datê w postaci sformatowanej</returns>
-        public static string GetLoadTime(Int64 timestamp)
+        public static string GetLoadTime(this Int64 timestamp)
         {
             if (timestamp <= 0)
             {
@@ -202,7 +202,7 @@ namespace Alvotra.FirmwareManager
         /// </summary>
         /// <param name="str">Ci¹g roboczy</param>
         /// <returns>Ci¹g przefiltrowany</returns>
-        public static string TrimDesc(string str)
+        public static string TrimDesc(this string str)
         {
             return str.Trim().TrimEnd((char)0);
         }

@@ -101,7 +101,7 @@ namespace Alvotra.FirmwareManager
 
                         switch (Engine.SelectedAction)
                         {
-                            case Engine.Action.DEFAULT:
+                            case Engine.Action.WriteFirmwareFreedom:
                                 if (((Engine.SelectedProduct != null) && (Engine.SelectedProduct.Id == "7011")) && fileName.StartsWith("FD_BOOTUPD", StringComparison.InvariantCulture))
                                 {
                                     Engine.BootloaderFilename = Path.Combine(destinationPath, entry.FileName);
@@ -117,13 +117,13 @@ namespace Alvotra.FirmwareManager
                                     Engine.SelectedFilename = Path.Combine(destinationPath, entry.FileName);
                                 }
 
-                                if (((Engine.SelectedProduct != null) && (Engine.SelectedProduct.Id == "7044")) && fileName.StartsWith("FD3", StringComparison.InvariantCulture))
+                                if (((Engine.SelectedProduct != null) && (Engine.SelectedProduct.Id == "7044")) && fileName.StartsWith("FD3.", StringComparison.InvariantCulture))
                                 {
                                     Engine.SelectedFilename = Path.Combine(destinationPath, entry.FileName);
                                 }
                                 break;
-                            case Engine.Action.CCR_UPDATE:
-                            case Engine.Action.CCR_READ_LICENSE:
+                            case Engine.Action.WriteFirmwareLibertyCu:
+                            case Engine.Action.WriteFirmwareLibertyHs:
                                 if (fileName.StartsWith("CU15_BOOTUPD", StringComparison.InvariantCulture))
                                 {
                                     Engine.BootloaderCu15Filename = Path.Combine(destinationPath, entry.FileName);

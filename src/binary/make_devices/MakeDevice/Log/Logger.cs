@@ -81,6 +81,24 @@ namespace Alvotra.FirmwareManager
             Log.Write(MsgType.Fatal, string.Format("{0} {1}", messageId.ToString("000000"), string.Format(format, args)));
         }
 
+        public static void Debug(string message) => Log.Write(MsgType.Debug, message);
+
+        public static void DebugFormat(string format, params object[] args) => Log.Write(MsgType.Debug, string.Format(format, args));
+
+        public static void Info(string message) => Log.Write(MsgType.Info, message);
+
+        public static void InfoFormat(string format, params object[] args) => Log.Write(MsgType.Info, string.Format(format, args));
+
+        public static void Warn(string message) => Log.Write(MsgType.Warning, message);
+
+        public static void WarnFormat(string format, params object[] args) => Log.Write(MsgType.Warning, string.Format(format, args));
+
+        public static void Error(Exception ex) => Log.Write(MsgType.Error, ex.ToString());
+
+        public static void ErrorFormat(string format, params object[] args) => Log.Write(MsgType.Error, string.Format(format, args));
+
+        public static void ErrorFormat(string format, Exception exp) => Log.Write(MsgType.Error, string.Format(format, exp));
+
         public static void CloneToSend()
         {
             Log.CloneToSend();

@@ -143,7 +143,7 @@ namespace iFirmwareManager
 
 				var filename = Engine.GetDeviceFilename(actualDevice);
 
-				if (Engine.SelectedAction == TaskType.Upload && !string.IsNullOrEmpty(filename))
+				if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && !string.IsNullOrEmpty(filename))
 				{
 					ComPortTools.Uploader.WriteFirmware(filename, bw);
 				}
@@ -233,7 +233,7 @@ namespace iFirmwareManager
 						System.Threading.Thread.Sleep(4000);
 					}
 
-					if (Engine.SelectedAction == TaskType.Upload && ComPortTools.SelectComPort(ComPortTools.Uploader, out actualDevice))
+					if (Engine.SelectedAction == Engine.Action.WriteFirmwareFreedom && ComPortTools.SelectComPort(ComPortTools.Uploader, out actualDevice))
 					{
 						ComPortTools.Uploader.ClosePort();
 						this.resultText.StringValue = "CRC Error";

@@ -1,0 +1,45 @@
+// Stand-in for macOS Security.framework (Xamarin.Mac): runs a tool "with privileges" as the current user.
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Security
+{
+    [Flags]
+    public enum AuthorizationFlags
+    {
+        Defaults = 0,
+        InteractionAllowed = 1 << 0,
+        ExtendRights = 1 << 1,
+        PreAuthorize = 1 << 4,
+    }
+
+    public class Authorization : IDisposable
+    {
+        // errAuthorizationToolExecuteFailure: the tool could not be run.
+        const int ToolExecuteFailure = -60031;
+
+        public static Authorization Create(AuthorizationFlags flags)
+        {
+            return new Authorization();
+        }
+
+        public int ExecuteWithPrivileges(string pathToTool, AuthorizationFlags flags, string[] args)
+        {
+            if (!File.Exists(pathToTool))
+                return ToolExecuteFailure;
+            var info = new ProcessStartInfo(pathToTool) { UseShellExecute = false };
+            foreach (var a in args ?? new string[0])
+                info.ArgumentList.Add(a);
+            using (var p = Process.Start(info))
+            {
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
