@@ -490,8 +490,8 @@ namespace Alvotra.FirmwareManager
             try
             {
                 if (!string.IsNullOrEmpty(html))
-                    Process.Start(html);
-                else if (!string.IsNullOrEmpty(txt)) Process.Start(txt);
+                    Process.Start("open", html);
+                else if (!string.IsNullOrEmpty(txt)) Process.Start("open", txt);
             }
             catch (Exception ex)
             {

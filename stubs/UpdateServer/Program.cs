@@ -140,7 +140,7 @@ namespace Alvotra.UpdateServer
                 File.WriteAllBytes(Path.Combine(dir, id + ".log"), log);
             }
             string message = string.Format("Thank you. Your report was received as {0}.", id);
-            byte[] answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { message, feedbackId = "", logSize = log.LongLength }));
+            byte[] answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { message, feedbackId = id, logSize = log.LongLength }));
             response.ContentType = "application/json; charset=utf-8";
             response.ContentLength64 = answer.Length;
             response.OutputStream.Write(answer, 0, answer.Length);

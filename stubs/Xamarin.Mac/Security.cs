@@ -2,6 +2,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Security
 {
@@ -26,7 +27,11 @@ namespace Security
 
         public int ExecuteWithPrivileges(string pathToTool, AuthorizationFlags flags, string[] args)
         {
+            // A macOS tool missing here (/usr/bin/open) is taken from PATH, where stubs/bin stands in for it.
             if (!File.Exists(pathToTool))
+                pathToTool = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(':')
+                    .Select(d => Path.Combine(d, Path.GetFileName(pathToTool))).FirstOrDefault(File.Exists);
+            if (pathToTool == null)
                 return ToolExecuteFailure;
             var info = new ProcessStartInfo(pathToTool) { UseShellExecute = false };
             foreach (var a in args ?? new string[0])

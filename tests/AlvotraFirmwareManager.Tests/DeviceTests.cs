@@ -24,11 +24,7 @@ namespace AlvotraFirmwareManager.Tests
             folder = Path.Combine(Path.GetTempPath(), "DeviceTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("USB_REGISTRY", Path.Combine(folder, "usb-registry"));
-            if (Engine.LogPath == null)
-            {
-                Engine.LogPath = Path.GetTempPath();
-            }
-
+            Engine.LogPath = Path.GetTempPath();
             Engine.SelectedProduct = null;
             Engine.SelectedAction = Engine.Action.WriteFirmwareFreedom;
             Engine.LibertyDeviceInfo = null;

@@ -26,7 +26,8 @@ namespace AlvotraFirmwareManager.Tests
         {
             NSApplication.Init();
             Environment.SetEnvironmentVariable("USB_REGISTRY", Path.Combine(folder, "usb-registry"));
-            Engine.LogPath = Engine.CfgPath = Engine.FirmwarePath = folder;
+            Engine.LogPath = Path.GetTempPath();
+            Engine.CfgPath = Engine.FirmwarePath = folder;
             Engine.ResourcesPath = Path.Combine(Root, "src", "Resources");
             Engine.UpdateShown = true;
             Engine.SelectedProduct = null;

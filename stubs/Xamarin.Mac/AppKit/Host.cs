@@ -129,7 +129,7 @@ namespace AppKit
             Changed(true);
             try { RunUntil(() => stop[0]); }
             finally { modals.Pop(); }
-            Changed(true);
+            Changed();
             return 0;
         }
 
@@ -147,7 +147,7 @@ namespace AppKit
             Console.WriteLine($"== Alert ({alert.AlertStyle}): {alert.MessageText} ==");
             Console.WriteLine(alert.InformativeText);
             RunUntil(() => !alerts.Contains(alert));
-            Changed(true);
+            Changed();
         }
 
         internal static string ReadPath(string header)
@@ -158,7 +158,7 @@ namespace AppKit
             var line = new string[1];
             pendingPath = line;
             RunUntil(() => line[0] != null);
-            Changed(true);
+            Changed();
             return line[0].Trim();
         }
 

@@ -325,9 +325,8 @@ namespace Alvotra.FirmwareManager
                 {
                     return false;
                 }
-                response.Close();
-
-                return (HttpStatusCode.OK == response.StatusCode);
+                using (response)
+                    return (HttpStatusCode.OK == response.StatusCode);
             }
             catch
             {
