@@ -344,7 +344,6 @@ namespace Alvotra.FirmwareManager
 
                     Logger.InfoFormat("Founded handset: {0}", statusInfoHs.devtype);
                     DisableRouting();
-                    if(Engine.LibertyDeviceInfo == null)
                         Engine.LibertyDeviceInfo = new LibertyDeviceInfo(statusInfo, statusInfoHs, null, null);
 
                     CheckLibertyMultipleLoad();

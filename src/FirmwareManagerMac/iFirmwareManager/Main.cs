@@ -209,7 +209,7 @@ namespace iFirmwareManager
 
                 case PageType.ShowFwVersionLiberty:
                     if (ComPortTools.SelectComPort(ComPortTools.Uploader, out DeviceType t4))
-                        tabVC.SelectedTabViewItemIndex = (nint)(Engine.LibertyMultipleUpload >= LibertyMultipleUploadType.OneHandset ? PageType.UploadLiberty : PageType.UploadLibertyAll);
+                        tabVC.SelectedTabViewItemIndex = (nint)(Engine.LibertyMultipleUpload >= LibertyMultipleUploadType.OneHandset ? PageType.UploadLibertyAll : PageType.UploadLiberty);
                     else
                         tabVC.SelectedTabViewItemIndex = (nint)PageType.CheckSerialPort;
                     break;
