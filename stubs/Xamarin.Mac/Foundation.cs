@@ -44,11 +44,6 @@ namespace Foundation
             AppKit.Host.Send(action);
         }
 
-        public void BeginInvokeOnMainThread(Action action)
-        {
-            AppKit.Host.Post(action);
-        }
-
         public virtual void Dispose() { }
     }
 
@@ -135,7 +130,6 @@ namespace Foundation
     {
         readonly byte[] bytes;
         public NSData(byte[] bytes) { this.bytes = bytes; }
-        public byte[] ToArray() => bytes;
         public override string ToString() => System.Text.Encoding.UTF8.GetString(bytes);
     }
 
@@ -185,6 +179,5 @@ namespace Foundation
             process?.WaitForExit();
         }
 
-        public int TerminationStatus => process?.ExitCode ?? 0;
     }
 }

@@ -11,7 +11,6 @@ namespace MonoMac.IOKit
     {
         public int VendorID { get; set; }
         public int ProductID { get; set; }
-        public uint LocationID { get; set; }
         public string ComName { get; set; }
     }
 
@@ -33,7 +32,6 @@ namespace MonoMac.IOKit
                 {
                     VendorID = (int)Hex(f[0]),
                     ProductID = (int)Hex(f[1]),
-                    LocationID = Hex(f[2]),
                     ComName = f[3],
                 });
             }

@@ -26,12 +26,7 @@ namespace Alvotra.FirmwareManager
         {
             BigInteger result = BigInteger.ModPow(ToBigInteger(x, ndigits), ToBigInteger(e, ndigits), ToBigInteger(m, ndigits));
             byte[] bytes = result.ToByteArray(true, false);
-
-            System.Array.Clear(y, 0, ndigits);
-            for (int i = 0; i < bytes.Length && i / 4 < ndigits; i++)
-            {
-                y[i / 4] |= (uint)bytes[i] << (8 * (i % 4));
-            }
+            mpConvFromOctetsLE(y, ndigits, bytes, (uint)bytes.Length);
         }
 
         private static BigInteger ToBigInteger(uint[] digits, int ndigits)

@@ -76,12 +76,10 @@ namespace AppKit
         public NSMenuItem(string title, string charCode, EventHandler handler)
         {
             Title = title;
-            KeyEquivalent = charCode;
             this.handler = handler;
         }
 
         public string Title { get; set; }
-        public string KeyEquivalent { get; set; }
         public NSMenu Submenu { get; set; }
 
         public void Activate() { handler?.Invoke(this, EventArgs.Empty); }
@@ -121,9 +119,6 @@ namespace AppKit
 
     public class NSOpenPanel : NSSavePanel
     {
-        public bool CanChooseFiles { get; set; } = true;
-        public bool CanChooseDirectories { get; set; }
-        public bool AllowsMultipleSelection { get; set; }
         protected override string Kind => "Open";
     }
 }

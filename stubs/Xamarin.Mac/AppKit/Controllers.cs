@@ -40,26 +40,19 @@ namespace AppKit
             }
         }
 
-        public bool IsViewLoaded => view != null;
         public NSViewController ParentViewController { get; internal set; }
-        public string Title { get; set; }
-
         public virtual void LoadView()
         {
             View = StoryboardView ?? new NSView();
         }
 
         public virtual void ViewDidLoad() { }
-        public virtual void ViewWillAppear() { }
         public virtual void ViewDidAppear() { }
-        public virtual void ViewWillDisappear() { }
-        public virtual void ViewDidDisappear() { }
     }
 
     public class NSTabViewItem : NSObject
     {
         public NSViewController ViewController { get; set; }
-        public string Label { get; set; }
     }
 
     public class NSTabView : NSView
@@ -100,8 +93,7 @@ namespace AppKit
                 try
                 {
                     var page = item.ViewController;
-                    var v = page.View;
-                    page.ViewWillAppear();
+                    _ = page.View;
                     DidSelect(tabView, item);
                     page.ViewDidAppear();
                 }
@@ -134,7 +126,6 @@ namespace AppKit
         public NSWindowDelegate Delegate { get; set; }
         public NSColor BackgroundColor { get; set; }
         public bool ReleasedWhenClosed { get; set; }
-        public bool IsVisible => Host.Windows.Contains(this);
 
         public NSView ContentView
         {
@@ -174,6 +165,5 @@ namespace AppKit
             set => Window.ContentViewController = value;
         }
 
-        public void ShowWindow(NSObject sender) { Host.Show(Window); }
     }
 }

@@ -15,8 +15,6 @@ namespace AppKit
     public enum NSTextFieldBezelStyle { Square = 0, Rounded = 1 }
     public enum NSControlSize { Regular = 0, Small = 1, Mini = 2 }
     public enum NSProgressIndicatorStyle { Bar = 0, Spinning = 1 }
-    public enum NSBoxType { Primary = 0, Secondary = 1, Separator = 2, Custom = 4 }
-    public enum NSTitlePosition { NoTitle = 0, AboveTop = 1, AtTop = 2, BelowTop = 3 }
 
     public class NSColor : NSObject
     {
@@ -28,8 +26,6 @@ namespace AppKit
         public static NSColor Orange { get; } = new NSColor("Orange");
         public static NSColor SystemGreenColor { get; } = new NSColor("Green");
         public static NSColor SystemOrangeColor { get; } = new NSColor("Orange");
-        public static NSColor SystemRedColor { get; } = new NSColor("Red");
-        public static NSColor Black { get; } = new NSColor("Black");
     }
 
     public class NSFont : NSObject
@@ -37,14 +33,11 @@ namespace AppKit
         public string Name { get; private set; }
         public double Size { get; private set; }
         public static NSFont FromFontName(string name, double size) => new NSFont { Name = name, Size = size };
-        public static NSFont SystemFontOfSize(double size) => new NSFont { Name = "System", Size = size };
-        public static NSFont BoldSystemFontOfSize(double size) => new NSFont { Name = "System-Bold", Size = size };
     }
 
     public class NSEvent : NSObject
     {
         public ushort KeyCode { get; set; }
-        public string Characters { get; set; }
     }
 
     public class NSResponder : NSObject
@@ -52,7 +45,6 @@ namespace AppKit
         public NSResponder() { }
         protected NSResponder(IntPtr handle) : base(handle) { }
         public virtual void KeyUp(NSEvent theEvent) { }
-        public virtual void KeyDown(NSEvent theEvent) { }
     }
 
     public class NSView : NSResponder
@@ -74,7 +66,6 @@ namespace AppKit
         public NSView[] Subviews => subviews.ToArray();
         public bool Hidden { get => hidden; set { hidden = value; Host.Changed(); } }
         public NSWindow Window => window ?? Superview?.Window ?? controller?.ParentViewController?.View.Window;
-        public bool WantsLayer { get; set; }
         public nint Tag { get; set; }
 
         public virtual void AddSubview(NSView view)
@@ -110,7 +101,6 @@ namespace AppKit
         public NSFont Font { get; set; }
         public NSTextAlignment Alignment { get; set; }
         public NSControlSize ControlSize { get; set; }
-        public int IntValue { get => int.TryParse(StringValue, out var v) ? v : 0; set => StringValue = value.ToString(); }
 
         /// <summary>Runs the Activated event, then the storyboard action bound to the control.</summary>
         internal void PerformClick()
@@ -131,15 +121,10 @@ namespace AppKit
         public bool Editable { get; set; }
         public bool Selectable { get; set; }
         public bool Bordered { get; set; }
-        public bool Bezeled { get; set; }
-        public bool DrawsBackground { get; set; }
         public NSTextFieldBezelStyle BezelStyle { get; set; }
         public NSColor BackgroundColor { get; set; }
         NSColor textColor;
         public NSColor TextColor { get => textColor; set { textColor = value; Host.Changed(); } }
-        public string PlaceholderString { get; set; }
-        public bool UsesSingleLineMode { get; set; }
-        public double PreferredMaxLayoutWidth { get; set; }
     }
 
     public class NSSecureTextField : NSTextField
@@ -163,7 +148,6 @@ namespace AppKit
         public NSCellStateValue State { get => state; set { state = value; Host.Changed(); } }
         public NSBezelStyle BezelStyle { get; set; }
         public bool Bordered { get; set; }
-        public bool AllowsMixedState { get; set; }
         public void SetButtonType(NSButtonType type) { ButtonType = type; }
         public override string StringValue { get => Title; set => Title = value; }
     }
@@ -180,9 +164,6 @@ namespace AppKit
         public bool UsesThreadedAnimation { get; set; }
         public NSProgressIndicatorStyle Style { get; set; }
         public NSControlSize ControlSize { get; set; }
-        public void StartAnimation(NSObject sender) { }
-        public void StopAnimation(NSObject sender) { }
-        public void IncrementBy(double delta) { DoubleValue += delta; }
     }
 
     public class NSBox : NSView
@@ -191,18 +172,12 @@ namespace AppKit
         public NSBox() { }
         public NSBox(CGRect frame) : base(frame) { }
         public string Title { get => title; set { title = value ?? string.Empty; Host.Changed(); } }
-        public NSBoxType BoxType { get; set; }
-        public NSTitlePosition TitlePosition { get; set; }
-        public NSColor BorderColor { get; set; }
-        public NSColor FillColor { get; set; }
-        public NSView ContentView => this;
     }
 
     public class NSScrollView : NSView
     {
         public NSScrollView() { }
         public NSScrollView(CGRect frame) : base(frame) { }
-        public NSView DocumentView { get; set; }
     }
 
     public class NSComboBox : NSTextField
@@ -214,12 +189,9 @@ namespace AppKit
         public NSComboBox(CGRect frame) : base(frame) { }
 
         public NSObject[] Values => items.ToArray();
-        public nint Count => items.Count;
-        public nint SelectedIndex => selected;
         public NSObject SelectedValue => selected >= 0 && selected < items.Count ? items[selected] : null;
 
         public void Add(NSObject value) { items.Add(value); Host.Changed(); }
-        public void RemoveAll() { items.Clear(); selected = -1; Host.Changed(); }
 
         public void SelectItem(nint index)
         {
