@@ -124,6 +124,7 @@ namespace Alvotra.FirmwareManager
             catch (Exception ex)
             {
                 Logger.ErrorFormat("{0}", exp: ex);
+                _serialPort = null;
                 return false;
             }
             finally
