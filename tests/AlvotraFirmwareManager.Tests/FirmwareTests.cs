@@ -124,17 +124,19 @@ namespace AlvotraFirmwareManager.Tests
             Assert.Null(new Uploader().DecodeLicense(file));
         }
 
-        [Fact]
-        public void UnZipFileSetsFreedomFiles()
+        [Theory]
+        [InlineData("7011", "FD")]
+        [InlineData("7044", "FD3")]
+        public void UnZipFileSetsFreedomFiles(string productId, string prefix)
         {
-            string zip = MakeZip("FD_1_0.zip", "FD_bootupd.bin.enc", "FD.bin.enc", "release_notes.txt");
-            Engine.SelectedProduct = new Product { Id = "7011" };
+            string zip = MakeZip(prefix + "_1_0.zip", prefix + ".bin.enc", prefix + "_bootupd.bin.enc", "release_notes.txt");
+            Engine.SelectedProduct = new Product { Id = productId };
             Engine.SelectedAction = Engine.Action.WriteFirmwareFreedom;
 
             Assert.Equal(ZipTools.UnzipState.Ok, ZipTools.UnZipFile(zip));
-            string unzipped = Path.Combine(folder, "FD_1_0");
-            Assert.Equal(Path.Combine(unzipped, "FD.bin.enc"), Engine.SelectedFilename);
-            Assert.Equal(Path.Combine(unzipped, "FD_bootupd.bin.enc"), Engine.BootloaderFilename);
+            string unzipped = Path.Combine(folder, prefix + "_1_0");
+            Assert.Equal(Path.Combine(unzipped, prefix + ".bin.enc"), Engine.SelectedFilename);
+            Assert.Equal(Path.Combine(unzipped, prefix + "_bootupd.bin.enc"), Engine.BootloaderFilename);
             Assert.True(File.Exists(Engine.SelectedFilename));
         }
 

@@ -58,6 +58,15 @@ namespace AlvotraFirmwareManager.Tests
         }
 
         [Fact]
+        public void ExistsUriFindsAServedFileOnly()
+        {
+            File.WriteAllText(Path.Combine(root, "FD_1_2.zip"), "zip");
+
+            Assert.True(Utils.ExistsUri(new Uri(url + "FD_1_2.zip")));
+            Assert.False(Utils.ExistsUri(new Uri(url + "FD_9_9.zip")));
+        }
+
+        [Fact]
         public void DownloadedProductListIsReadOverTheBundledOne()
         {
             File.WriteAllText(Path.Combine(Engine.ResourcesPath, "products.xml"), ProductsXml("7011", "FD", "Freedom"));
