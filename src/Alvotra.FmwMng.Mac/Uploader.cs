@@ -662,7 +662,10 @@ namespace Alvotra.FirmwareManager
 
                     var req_bytes = bprot.Marshal(req);
                     crc = Crc16.Compute(crc, req.data, bytesToWrite);
-                    SendReceiveData(BProtocolCommandType.BPROT_MSG_WRITE_PAGE_ENC, req_bytes, out var infoBytes_1, out var state_1);
+                    if (SendReceiveData(BProtocolCommandType.BPROT_MSG_WRITE_PAGE_ENC, req_bytes, out var infoBytes_1, out var state_1) < 0)
+                        throw new Exception("BPROT_MSG_WRITE_PAGE_ENC error");
+                    if (state_1 != BProtocolState.BPROT_MSG_SUCCESS)
+                        throw new Exception("BPROT_MSG_WRITE_PAGE_ENC error");
                     blockNum++;
                     writtenSize += bytesToWrite;
 
@@ -853,19 +856,19 @@ namespace Alvotra.FirmwareManager
             }
 
             var buffer = new byte[p1.sizeof_P1_LABEL];
-            int bytesRead = _serialPort.Read(buffer, 0, buffer.Length);
+            int bytesRead = ReadFully(buffer);
             if (bytesRead <= 0)
                 return bytesRead;
             p1.Marshal(buffer, out p1.P1_LABEL p1Chars);
 
             var p1HeaderData = new byte[p1.sizeof_P1_HEADER];
-            bytesRead = _serialPort.Read(p1HeaderData, 0, p1HeaderData.Length);
+            bytesRead = ReadFully(p1HeaderData);
             if (bytesRead <= 0)
                 return bytesRead;
             p1.Marshal(p1HeaderData, out p1.P1_HEADER p1Header);
 
             var bprotHeaderData = new byte[bprot.sizeof_BPROT_HEADER];
-            bytesRead = _serialPort.Read(bprotHeaderData, 0, bprotHeaderData.Length);
+            bytesRead = ReadFully(bprotHeaderData);
             if (bytesRead <= 0)
                 return bytesRead;
             bprot.Marshal(bprotHeaderData, out BPROT_HEADER bprotHeader);
@@ -874,7 +877,7 @@ namespace Alvotra.FirmwareManager
 
             if (bprotHeader.datalen > 0)
             {
-                bytesRead = _serialPort.Read(receivedData, 0, receivedData.Length);
+                bytesRead = ReadFully(receivedData);
                 if (bytesRead <= 0)
                     return bytesRead;
             }
@@ -898,6 +901,21 @@ namespace Alvotra.FirmwareManager
 
             state = (BProtocolState) bprotHeader.msg;
 
+            return bytesRead;
+        }
+
+        // A serial line may deliver an answer in several pieces: reads on until the buffer is full or no more comes.
+        private int ReadFully(byte[] buffer)
+        {
+            int bytesRead = _serialPort.Read(buffer, 0, buffer.Length);
+            try
+            {
+                while (bytesRead > 0 && bytesRead < buffer.Length)
+                    bytesRead += _serialPort.Read(buffer, bytesRead, buffer.Length - bytesRead);
+            }
+            catch (TimeoutException)
+            {
+            }
             return bytesRead;
         }
 

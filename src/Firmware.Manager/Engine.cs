@@ -656,15 +656,15 @@ namespace Alvotra.FirmwareManager
             Logger.InfoFormat(85674, "Minimal bootloader version required CU: {0}", minCu?.ToString() ?? "");
             Logger.InfoFormat(85769, "Minimal bootloader version required HS: {0}", minHs?.ToString() ?? "");
 
-            var old1 = CfgVersionExtensions.IsOld(cu, minCu);
-            var old2 = cu2 != null && CfgVersionExtensions.IsOld(cu2, minCu);
-            var old3 = CfgVersionExtensions.IsOld(cu, minCu15);
-            var old4 = CfgVersionExtensions.IsOld(cu2, minCu15);
+            var old1 = LibertyDeviceInfo.Cu?.DeviceType == DeviceType.CCR_CU && CfgVersionExtensions.IsOld(cu, minCu);
+            var old2 = cu2 != null && LibertyDeviceInfo.Cu2.DeviceType == DeviceType.CCR_CU && CfgVersionExtensions.IsOld(cu2, minCu);
+            var old3 = LibertyDeviceInfo.Cu?.DeviceType == DeviceType.CCR_CU15 && CfgVersionExtensions.IsOld(cu, minCu15);
+            var old4 = LibertyDeviceInfo.Cu2?.DeviceType == DeviceType.CCR_CU15 && CfgVersionExtensions.IsOld(cu2, minCu15);
 
-            var old5 = hs != null && CfgVersionExtensions.IsOld(hs, minHs);
-            var old6 = hs != null && CfgVersionExtensions.IsOld(hs, minHst);
-            var old7 = hs2 != null && CfgVersionExtensions.IsOld(hs2, minHs);
-            var old8 = hs2 != null && CfgVersionExtensions.IsOld(hs2, minHst);
+            var old5 = hs != null && LibertyDeviceInfo.Hs.DeviceType != DeviceType.CCR_HS3T && CfgVersionExtensions.IsOld(hs, minHs);
+            var old6 = hs != null && LibertyDeviceInfo.Hs.DeviceType == DeviceType.CCR_HS3T && CfgVersionExtensions.IsOld(hs, minHst);
+            var old7 = hs2 != null && LibertyDeviceInfo.Hs2.DeviceType != DeviceType.CCR_HS3T && CfgVersionExtensions.IsOld(hs2, minHs);
+            var old8 = hs2 != null && LibertyDeviceInfo.Hs2.DeviceType == DeviceType.CCR_HS3T && CfgVersionExtensions.IsOld(hs2, minHst);
 
             return old1 || old2 || old3 || old4 || old5 || old7 || old6 || old8;
         }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Ports;
+using System.Threading;
 using Alvotra.FirmwareManager;
 using Alvotra.FirmwareManager.Core.Communication;
 using Alvotra.Stubs;
@@ -179,6 +181,57 @@ namespace AlvotraFirmwareManager.Tests
             Assert.Equal("3.7", info.FwVersion.ToString());
             Assert.Equal(1000u, status.flen);
             Assert.InRange(info.Updated.Updated.Value, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+        }
+
+        [Fact]
+        public void WriteFirmware_PageRefused_StopsTheUpload()
+        {
+            Connect("--type", "CCR_CU", "--hs", "CCR_HS3");
+            var worker = new WriteBackgroundWorker { WorkerReportsProgress = true };
+            // Once the control unit has taken the header, the pages go on to its handset, which took none: it refuses them.
+            worker.ProgressChanged += (s, e) => uploader.EnableRouting("0");
+
+            Assert.Throws<Exception>(() => uploader.WriteFirmware(Firmware(DeviceType.CCR_CU, 2, 1, 2, false), worker));
+            Assert.Equal(0, worker.BytesSent);
+        }
+
+        [Fact]
+        public void Answer_ArrivingInPieces_IsReadWhole()
+        {
+            device = DeviceStandIn.Start("--type", "FREEDOM3");
+            int master = Pty.Open(out int slave, out string path);
+            var line = new SerialPort(device.PtyPath, 115200);
+            line.Open();
+            bool done = false;
+            // The line between the program and the device passes each answer on a few bytes at a time.
+            var relay = new Thread(() =>
+            {
+                var buffer = new byte[4096];
+                while (!done)
+                {
+                    int n = Pty.Read(master, buffer, 10);
+                    if (n > 0)
+                        line.Write(buffer, 0, n);
+                    n = line.BytesToRead > 0 ? line.Read(buffer, 0, buffer.Length) : 0;
+                    for (int i = 0; i < n; i += 5, Thread.Sleep(20))
+                        Pty.Write(master, Utils.SubArray(buffer, i, Math.Min(5, n - i)));
+                }
+            });
+            relay.Start();
+            try
+            {
+                Assert.True(uploader.OpenPort(path));
+                Assert.True(uploader.GetStatusInfo(out var status));
+                Assert.Equal(DeviceType.FREEDOM3, status.devtype);
+            }
+            finally
+            {
+                done = true;
+                relay.Join();
+                line.Close();
+                Pty.Close(slave);
+                Pty.Close(master);
+            }
         }
 
         [Fact]
