@@ -182,11 +182,11 @@ namespace iFirmwareManager
                 DeviceType dt;
                 if (!ComPortTools.SelectComPort(ComPortTools.Uploader, out dt))
                 {
-                    resultText.StringValue = "Device not found.";
-                    resultText.TextColor = NSColor.Red;
-                    Logger.ErrorFormat(0x13155, "{0}", resultText.StringValue);
+                    resultText.SetStringValue("Device not found.");
+                    resultText.SetTextColor(NSColor.Red);
+                    Logger.ErrorFormat(0x13155, "{0}", resultText.GetStringValue());
                     ComPortTools.ErrorFlag = true;
-                    NextButton.Enabled = true;
+                    NextButton.SetEnabled(true);
                     return;
                 }
 
@@ -273,11 +273,11 @@ namespace iFirmwareManager
                 DeviceType dt;
                 if (!ComPortTools.SelectComPort(ComPortTools.Uploader, out dt))
                 {
-                    resultText.StringValue = "Device not found.";
-                    resultText.TextColor = NSColor.Red;
-                    Logger.ErrorFormat(0x1315A, "{0}", resultText.StringValue);
+                    resultText.SetStringValue("Device not found.");
+                    resultText.SetTextColor(NSColor.Red);
+                    Logger.ErrorFormat(0x1315A, "{0}", resultText.GetStringValue());
                     ComPortTools.ErrorFlag = true;
-                    NextButton.Enabled = true;
+                    NextButton.SetEnabled(true);
                     return;
                 }
 
@@ -308,11 +308,11 @@ namespace iFirmwareManager
                 BPROT_STATUSINFO info;
                 if (!ComPortTools.Uploader.GetStatusInfo(out info))
                 {
-                    resultText.StringValue = "No connection (CCR_HS)";
-                    resultText.TextColor = NSColor.Red;
-                    Logger.ErrorFormat(0x13C8C, "{0}", resultText.StringValue);
+                    resultText.SetStringValue("No connection (CCR_HS)");
+                    resultText.SetTextColor(NSColor.Red);
+                    Logger.ErrorFormat(0x13C8C, "{0}", resultText.GetStringValue());
                     ComPortTools.ErrorFlag = true;
-                    NextButton.Enabled = true;
+                    NextButton.SetEnabled(true);
                     return;
                 }
                 else

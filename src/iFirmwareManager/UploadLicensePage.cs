@@ -118,12 +118,12 @@ namespace iFirmwareManager
                 DeviceType dt;
                 if (!ComPortTools.SelectComPort(ComPortTools.Uploader, out dt))
                 {
-                    resultText.StringValue = "Device not found.";
-                    resultText.TextColor = NSColor.Red;
-                    Logger.ErrorFormat(0x13160, "{0}", resultText.StringValue);
+                    resultText.SetStringValue("Device not found.");
+                    resultText.SetTextColor(NSColor.Red);
+                    Logger.ErrorFormat(0x13160, "{0}", resultText.GetStringValue());
                     ComPortTools.ErrorFlag = true;
 
-                    NextButton.Enabled = true;
+                    NextButton.SetEnabled(true);
                     return;
                 }
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Alvotra.FirmwareManager;
+using Alvotra.Stubs;
 using Alvotra.Stubs.Device;
 using AppKit;
 using Foundation;
@@ -27,7 +29,7 @@ namespace AlvotraFirmwareManager.Tests
             Engine.LogPath = Path.GetTempPath();
             Engine.SelectedProduct = null;
             Engine.SelectedFirmware = null;
-            Engine.BootloaderFilename = Engine.BootloaderCu15Filename = null;
+            Engine.BootloaderFilename = Engine.BootloaderCu15Filename = Engine.BootloaderHsFilename = null;
             Engine.SelectedAction = Engine.Action.WriteFirmwareLibertyCu;
             Engine.LibertyDeviceInfo = null;
             Engine.LibertyMultipleUpload = null;
@@ -80,6 +82,33 @@ namespace AlvotraFirmwareManager.Tests
             Assert.Equal(DeviceType.CCR_CU15, Engine.LibertyDeviceInfo.Cu.DeviceType);
             Assert.Equal(DeviceType.CCR_HS3T, Engine.LibertyDeviceInfo.Hs.DeviceType);
             Assert.Equal("2.1", Engine.LibertyDeviceInfo.Hs.BootVersion.ToString());
+        }
+
+        [Fact]
+        public void BootloaderThatDoesNotRunLetsTheUserGoOn()
+        {
+            device = DeviceStandIn.Start("--type", "CCR_CU", "--hs", "CCR_HS3");
+            Engine.SelectedProduct = new Product { Id = "7020", ProductTypeStr = "CCR" };
+            Engine.BootloaderHsFilename = Path.Combine(folder, "HS3_bootupd.bin.enc");
+            File.WriteAllBytes(Engine.BootloaderHsFilename, FirmwarePacker.Pack(DeviceType.CCR_HS3, 2, 1, 1, 2, true, DateTime.Now, new byte[600]));
+            Assert.True(ComPortTools.SelectComPort(ComPortTools.Uploader, out _));
+            NSApplication.Init();
+            Workflow.UsedButton = true;
+            tabs.SelectedTabViewItemIndex = (nint)PageType.UploadBootloaderLibertyAll;
+            var views = WorkflowTests.Views(tabs.SelectedViewController.View).ToList();
+            var next = (NSButton)views.First(v => v.Identifier == "NextButton");
+            var handset = (NSTextField)views.First(v => v.Identifier == "X_RESULT_1");
+
+            // The rebreather is switched off once the handset has its bootloader, before it is run.
+            WorkflowTests.Pump(() =>
+            {
+                if (handset.StringValue == "Look at the handset")
+                    device.Stop();
+                return next.Enabled;
+            });
+
+            Assert.True(next.Enabled);
+            Assert.Equal("An error was detected on running the bootloader.", ((NSTextField)views.First(v => v.Identifier == "X_TEXT_20")).StringValue);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace AlvotraFirmwareManager.Tests
             Directory.Delete(temp, true);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

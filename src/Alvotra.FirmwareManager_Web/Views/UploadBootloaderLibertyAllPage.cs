@@ -161,7 +161,7 @@ namespace iFirmwareManager
 
         private void Bw2_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RunWorkerCompleted(bw2, bw3, result2);
+            RunWorkerCompleted(bw2, Engine.LibertyDeviceInfo.Cu2 != null ? bw3 : bw4, result2);
         }
 
         private void bw3_DoWork(object sender, DoWorkEventArgs e)
@@ -335,6 +335,8 @@ namespace iFirmwareManager
                 resultText.SetStringValue("An error was detected on running the bootloader.");
                 resultText.SetTextColor(NSColor.Red);
                 Logger.WarnFormat("{0}", resultText.GetStringValue());
+                ComPortTools.ErrorFlag = true;
+                NextButton.SetEnabled(true);
                 return;
             }
 

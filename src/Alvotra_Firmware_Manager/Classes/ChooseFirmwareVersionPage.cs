@@ -520,6 +520,8 @@ namespace iFirmwareManager
 
 				groupBox3.Hidden = true;
 
+				groupBox4.Hidden = true;
+
 
 				labelFilename.Hidden = true;
 
@@ -557,6 +559,7 @@ namespace iFirmwareManager
 				button.Hidden = false;
 
 				Engine.SelectedFilename = null;
+				Engine.SelectedCu15Filename = null;
 				Engine.SelectedHsFilename = null;
 				Engine.SelectedHstFilename = null;
 				Engine.SelectedFWFileName = null;
@@ -577,6 +580,8 @@ namespace iFirmwareManager
 				groupBox2.Hidden = true;
 
 				groupBox3.Hidden = true;
+
+				groupBox4.Hidden = true;
 
 				labelFilename.Hidden = true;
 
@@ -691,6 +696,7 @@ namespace iFirmwareManager
 			groupBox.Hidden = true;
 			groupBox2.Hidden = true;
 			groupBox3.Hidden = true;
+			groupBox4.Hidden = true;
 
 			labelFilename.Hidden = true;
 

@@ -94,6 +94,7 @@ namespace iFirmwareManager
                                 MessageBox.Show("Bad password", "Error", NSAlertStyle.Critical);
                                 return;
                             }
+                            UploadOrConnectDevice(tabViewController, currentPage);
                         }
                         else
                         {
@@ -127,7 +128,7 @@ namespace iFirmwareManager
                             }
                             else
                             {
-                                var fileInfo = new System.IO.FileInfo(Engine.SelectedFWFileName);
+                                var fileInfo = new System.IO.FileInfo(new Uri(Engine.SelectedFirmware.Url).LocalPath);
                                 MessageBox.Show($"Could not find {fileInfo.Name}", "Error", NSAlertStyle.Critical);
                                 return;
                             }

@@ -230,6 +230,14 @@ namespace Alvotra.FirmwareManager
             });
         }
 
+        public static void SetTitle(this NSButton button, string title)
+        {
+            NSApplication.SharedApplication.InvokeOnMainThread(delegate
+            {
+                button.Title = title;
+            });
+        }
+
         public static void SetStringValue(this NSTextField textField, string text)
         {
             NSApplication.SharedApplication.InvokeOnMainThread(delegate

@@ -74,6 +74,7 @@ namespace iFirmwareManager
                 }
 
                 NextButton.Enabled = !string.IsNullOrEmpty(Engine.SelectedLicense);
+                fileName = Engine.SelectedLicense;
                 license = null;
                 if (!string.IsNullOrEmpty(Engine.SelectedLicense))
                 {

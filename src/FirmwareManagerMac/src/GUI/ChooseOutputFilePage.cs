@@ -92,7 +92,7 @@ namespace iFirmwareManager
                 View.AddSubview(button);
 
                 labelFilename = new NSTextField();
-                labelFilename.StringValue = !string.IsNullOrEmpty(Engine.SelectedLicense) ? Engine.SelectedLicense : "";
+                labelFilename.StringValue = !string.IsNullOrEmpty(fileName) ? new FileInfo(fileName).Name : "";
                 labelFilename.Frame = new CGRect(100, y, 580, 20);
                 labelFilename.Identifier = "X_LABEL_2";
                 labelFilename.BackgroundColor = NSColor.Control;

@@ -104,7 +104,7 @@ namespace iFirmwareManager
 				Uri u = new Uri(ApplicationSettings.Current.FwManagerUrl);
 				file = Path.Combine (Engine.StartupPath, Path.Combine (@"Setup", Path.GetFileName(u.LocalPath)));
 				
-				if (!File.Exists(file)) {
+				if (e.Error != null || e.Cancelled || !File.Exists(file)) {
 					MessageBox.Show ("File not found", "Error", NSAlertStyle.Critical);
 					Logger.ErrorFormat (78246, "File {0} not found", file);
 					BackButton.Enabled = true;

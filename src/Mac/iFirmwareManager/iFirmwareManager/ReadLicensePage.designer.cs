@@ -131,11 +131,12 @@ namespace iFirmwareManager
 			try {
 				DeviceType devType;
 				if (!ComPortTools.SelectComPort (ComPortTools.Uploader, out devType)) {
-					resultText.StringValue = "Device not found.";
-					resultText.TextColor = NSColor.Red;
-					Logger.ErrorFormat (78137, "{0}", resultText.StringValue);
+					resultText.SetStringValue ("Device not found.");
+					resultText.SetTextColor (NSColor.Red);
+					Logger.ErrorFormat (78137, "{0}", resultText.GetStringValue ());
 
 					ComPortTools.ErrorFlag = true;
+					NextButton.SetEnabled (true);
 					return;
 				}
 				ComPortTools.Uploader.ReadLicense (Engine.SelectedOutputFileName, worker);

@@ -155,7 +155,7 @@ namespace iFirmwareManager
         }
         private void Bw2_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RunWorkerCompleted(bw2, bw3, result2);
+            RunWorkerCompleted(bw2, Engine.LibertyDeviceInfo.Cu2 != null ? bw3 : bw4, result2);
         }
 
         private void bw3_DoWork(object sender, DoWorkEventArgs e)

@@ -209,6 +209,7 @@ namespace iFirmwareManager
 			                  licenseFile1.owner);
 			
 			NextButton.Enabled = true;
+			BackButton.Enabled = true;
 		}
 
 		public override void ViewDidLoad()

@@ -132,12 +132,12 @@ namespace iFirmwareManager
 				DeviceType actualDevice;
 				if (!ComPortTools.SelectComPort(ComPortTools.Uploader, out actualDevice))
 				{
-					this.resultText.StringValue = "Device not found.";
-					this.resultText.TextColor = NSColor.Red;
-					Logger.ErrorFormat("{0}", this.resultText.StringValue);
+					this.resultText.SetStringValue("Device not found.");
+					this.resultText.SetTextColor(NSColor.Red);
+					Logger.ErrorFormat("{0}", this.resultText.GetStringValue());
 					ComPortTools.ErrorFlag = true;
-					NextButton.Title = "Next";
-					NextButton.Enabled = true;
+					NextButton.SetTitle("Next");
+					NextButton.SetEnabled(true);
 					return;
 				}
 
