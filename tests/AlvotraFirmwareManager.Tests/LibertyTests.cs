@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Alvotra.FirmwareManager;
 using Alvotra.Stubs;
 using Alvotra.Stubs.Device;
@@ -92,12 +91,9 @@ namespace AlvotraFirmwareManager.Tests
             Engine.BootloaderHsFilename = Path.Combine(folder, "HS3_bootupd.bin.enc");
             File.WriteAllBytes(Engine.BootloaderHsFilename, FirmwarePacker.Pack(DeviceType.CCR_HS3, 2, 1, 1, 2, true, DateTime.Now, new byte[600]));
             Assert.True(ComPortTools.SelectComPort(ComPortTools.Uploader, out _));
-            NSApplication.Init();
-            Workflow.UsedButton = true;
-            tabs.SelectedTabViewItemIndex = (nint)PageType.UploadBootloaderLibertyAll;
-            var views = WorkflowTests.Views(tabs.SelectedViewController.View).ToList();
-            var next = (NSButton)views.First(v => v.Identifier == "NextButton");
-            var handset = (NSTextField)views.First(v => v.Identifier == "X_RESULT_1");
+            WorkflowTests.Show(tabs, PageType.UploadBootloaderLibertyAll);
+            var next = (NSButton)WorkflowTests.Control(tabs, "NextButton");
+            var handset = (NSTextField)WorkflowTests.Control(tabs, "X_RESULT_1");
 
             // The rebreather is switched off once the handset has its bootloader, before it is run.
             WorkflowTests.Pump(() =>
@@ -108,7 +104,7 @@ namespace AlvotraFirmwareManager.Tests
             });
 
             Assert.True(next.Enabled);
-            Assert.Equal("An error was detected on running the bootloader.", ((NSTextField)views.First(v => v.Identifier == "X_TEXT_20")).StringValue);
+            Assert.Equal("An error was detected on running the bootloader.", ((NSTextField)WorkflowTests.Control(tabs, "X_TEXT_20")).StringValue);
         }
     }
 }

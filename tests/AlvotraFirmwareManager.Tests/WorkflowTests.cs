@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Alvotra.FirmwareManager;
@@ -63,9 +62,9 @@ namespace AlvotraFirmwareManager.Tests
 
         PageType Page => (PageType)(int)tabs.SelectedTabViewItemIndex;
 
-        NSView Control(string name) => Views(tabs.SelectedViewController.View).First(v => v.Identifier == name);
+        internal static NSView Control(NSTabViewController tabs, string name) => Views(tabs.SelectedViewController.View).First(v => v.Identifier == name);
 
-        internal static IEnumerable<NSView> Views(NSView view) => view.Subviews.SelectMany(v => new[] { v }.Concat(Views(v)));
+        static IEnumerable<NSView> Views(NSView view) => view.Subviews.SelectMany(v => new[] { v }.Concat(Views(v)));
 
         /// <summary>What the host prints while the action runs; "ok" closes each alert it shows.</summary>
         static string Output(Action action)
@@ -99,7 +98,7 @@ namespace AlvotraFirmwareManager.Tests
         }
 
         /// <summary>Shows the page as a button does; its workers and downloads report to the host's main loop, not to the test framework's.</summary>
-        void Show(PageType page)
+        internal static void Show(NSTabViewController tabs, PageType page)
         {
             NSApplication.Init();
             Workflow.UsedButton = true;
@@ -315,12 +314,12 @@ namespace AlvotraFirmwareManager.Tests
             Workflow.NextPage(tabs, PageType.ChooseCurrentProduct);
             Host.Post(() => Host.Command(zip));
             Host.Command("click X_BTN_1");
-            Assert.False(Control("X_GRP_4").Hidden);
+            Assert.False(Control(tabs, "X_GRP_4").Hidden);
 
             Host.Command("click X_RB_Previous");
-            Assert.True(Control("X_GRP_4").Hidden);
+            Assert.True(Control(tabs, "X_GRP_4").Hidden);
             Host.Command("click X_RB_FromFile");
-            Assert.True(Control("X_GRP_4").Hidden);
+            Assert.True(Control(tabs, "X_GRP_4").Hidden);
         }
 
         [Fact]
@@ -345,7 +344,7 @@ namespace AlvotraFirmwareManager.Tests
 
             Workflow.PrevPage(tabs, PageType.ShowLicense2);
 
-            Assert.Equal("read.lic", ((NSTextField)Control("X_LABEL_2")).StringValue);
+            Assert.Equal("read.lic", ((NSTextField)Control(tabs, "X_LABEL_2")).StringValue);
         }
 
         [Theory]
@@ -356,13 +355,13 @@ namespace AlvotraFirmwareManager.Tests
         public void DevicePageWithoutDeviceSaysSoAndLetsTheUserGoOn(PageType page, string productId, string result)
         {
             Engine.SelectProduct(productId);
-            Show(page);
-            var next = (NSButton)Control("NextButton");
+            Show(tabs, page);
+            var next = (NSButton)Control(tabs, "NextButton");
 
             Pump(() => next.Enabled);
 
             Assert.True(next.Enabled);
-            Assert.Equal("Device not found.", ((NSTextField)Control(result)).StringValue);
+            Assert.Equal("Device not found.", ((NSTextField)Control(tabs, result)).StringValue);
         }
 
         [Fact]
@@ -397,8 +396,8 @@ namespace AlvotraFirmwareManager.Tests
             {
                 string output = Output(() =>
                 {
-                    Show(PageType.DownloadManager);
-                    var back = (NSButton)Control("BackButton");
+                    Show(tabs, PageType.DownloadManager);
+                    var back = (NSButton)Control(tabs, "BackButton");
                     Pump(() => back.Enabled);
                 });
 
