@@ -11,7 +11,7 @@ namespace Alvotra.FirmwareManager
     {
         SerialPort _serialPort;
 
-        private readonly long _ticksPerMicro = (long) 10;
+        private readonly long _ticksPerMicro = 10;
 
         uint _mDstAddr;
 
@@ -247,13 +247,11 @@ namespace Alvotra.FirmwareManager
             {
                 byte[] bytes = File.ReadAllBytes(filename);
 
-                bool _ = this.DecryptFirmwareHeader(
+                return this.DecryptFirmwareHeader(
                     bytes,
                     out firmwareInfo,
                     out var devtype
                 );
-
-                return _;
             }
             catch (Exception ex)
             {
@@ -492,7 +490,7 @@ namespace Alvotra.FirmwareManager
                 if (!_serialPort.IsOpen)
                     throw new Exception("Could not open port");
 
-                if (SendData(BProtocolCommandType.BPROT_MSG_ERASE_FLASH, null, 20000) < 0)
+                if (SendData(BProtocolCommandType.BPROT_MSG_ERASE_FLASH, null, bprot.BPROT_ERASEFLASH_TMO) < 0)
                     throw new Exception("BPROT_MSG_ERASE_FLASH - send packet failed");
                 ReceiveData(out var infoBytes, out var state);
                 if (state != BProtocolState.BPROT_MSG_SUCCESS)
@@ -678,7 +676,7 @@ namespace Alvotra.FirmwareManager
                 }
             }
 
-            bprot._BPROT_WRITE_FINISH_REQ flashInit = new bprot._BPROT_WRITE_FINISH_REQ()
+            bprot._BPROT_WRITE_FINISH_REQ finishReq = new bprot._BPROT_WRITE_FINISH_REQ()
             {
                 fver = 0x10,
                 flen = (uint) writtenSize,
@@ -686,7 +684,7 @@ namespace Alvotra.FirmwareManager
                 floadtime = (int)(DateTime.Now - DateTime.Parse("1970-01-01 00:00:00")).TotalSeconds
             };
 
-            if (SendReceiveData(BProtocolCommandType.BPROT_MSG_WRITE_FINISH, bprot.Marshal(flashInit), out var infoBytes2, out var state2) < 0)
+            if (SendReceiveData(BProtocolCommandType.BPROT_MSG_WRITE_FINISH, bprot.Marshal(finishReq), out var infoBytes2, out var state2) < 0)
                 throw new Exception("BPROT_WRITE_FINISH_REQ error");
             if (state2 != BProtocolState.BPROT_MSG_SUCCESS)
                 throw new Exception("Write flash firmware error");
@@ -748,15 +746,14 @@ namespace Alvotra.FirmwareManager
             state = BProtocolState.BPROT_MSG_ERROR;
             int bytesTransfered;
 
-            DateTime t2_0 = DateTime.UtcNow;
+            DateTime start = DateTime.UtcNow;
             do
             {
                 SendData(type, dataToSend, _serialPort.WriteTimeout);
                 bytesTransfered = ReceiveData(out receivedData, out state);
                 if (state != BProtocolState.BPROT_MSG_CRCERROR)
                     break;
-                TimeSpan sp = DateTime.UtcNow - t2_0;
-                if (sp.TotalMilliseconds > _serialPort.WriteTimeout)
+                if ((DateTime.UtcNow - start).TotalMilliseconds > _serialPort.WriteTimeout)
                     break;
             } while (true);
 
@@ -859,7 +856,7 @@ namespace Alvotra.FirmwareManager
             int bytesRead = ReadFully(buffer);
             if (bytesRead <= 0)
                 return bytesRead;
-            p1.Marshal(buffer, out p1.P1_LABEL p1Chars);
+            p1.Marshal(buffer, out p1.P1_LABEL p1Label);
 
             var p1HeaderData = new byte[p1.sizeof_P1_HEADER];
             bytesRead = ReadFully(p1HeaderData);
@@ -889,7 +886,7 @@ namespace Alvotra.FirmwareManager
                 bytesForCrc = Utils.Combine(p1HeaderData, bprotHeaderData);
 
             uint calcFCS = Fletcher.compute_FCS(bytesForCrc, (UInt16)bytesForCrc.Length);
-            if (p1Chars.FCS != calcFCS)
+            if (p1Label.FCS != calcFCS)
             {
                 state = BProtocolState.BPROT_MSG_CRCERROR;
                 Thread.Sleep(100);

@@ -78,7 +78,7 @@ public class t_firmware_hdr : BPROT_REQUEST
 
     public byte[] Marshal()
     {
-        byte[] result = new byte[128];
+        byte[] result = new byte[t_firmware_hdr_sizeof];
 
         result[0] = version;
         result[1] = spare0;
@@ -205,7 +205,7 @@ public class t_firmware_hdr_2 : BPROT_REQUEST
 
     public byte[] Marshal()
     {
-        byte[] result = new byte[128];
+        byte[] result = new byte[t_firmware_hdr_2_sizeof];
 
         result[0] = struct_version;
         result[1] = (byte)fw_subsystem;

@@ -126,7 +126,7 @@ public static void Marshal(byte[] buffer, out BPROT_STATUSINFO bProtStatusInfo)
     bProtStatusInfo.bver = BitConverter.ToUInt16(buffer, 0);
 	bProtStatusInfo.fver = BitConverter.ToUInt16(buffer, 2);
 	bProtStatusInfo.flen = BitConverter.ToUInt32(buffer, 4);
-	bProtStatusInfo.floadtime = (long) BitConverter.ToUInt32(buffer, 8);
+	bProtStatusInfo.floadtime = BitConverter.ToUInt32(buffer, 8);
 	bProtStatusInfo.flash_size = BitConverter.ToUInt32(buffer, 12);
 	bProtStatusInfo.page_size = BitConverter.ToUInt16(buffer, 16);
 	bProtStatusInfo.devtype = (DeviceType) buffer[18];

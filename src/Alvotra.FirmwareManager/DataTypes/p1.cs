@@ -139,16 +139,16 @@ public static void Marshal(byte[] buf, out P1_LABEL lbl)
 
 public static byte[] Marshal(P1_PACKET pkt)
 {
-	byte[] hdr_buf = Marshal(pkt.lbl);
-	byte[] lbl_buf = Marshal(pkt.hdr);
+	byte[] lbl_buf = Marshal(pkt.lbl);
+	byte[] hdr_buf = Marshal(pkt.hdr);
 
 	if (pkt.data == null)
 	{
-		return Utils.Combine(hdr_buf, lbl_buf);
+		return Utils.Combine(lbl_buf, hdr_buf);
 	}
 	else
 	{
-		return Utils.Combine(hdr_buf, lbl_buf, pkt.data);
+		return Utils.Combine(lbl_buf, hdr_buf, pkt.data);
 	}
 }
 
