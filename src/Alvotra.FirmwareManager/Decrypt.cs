@@ -15,9 +15,9 @@ namespace Alvotra.FirmwareManager
 
 		public static byte[] SHA1_All(byte[] data)
 		{
-			SHA1CryptoServiceProvider Giver = new SHA1CryptoServiceProvider();
-			Giver.Initialize();
-			return Giver.ComputeHash(data);
+			SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+			sha1.Initialize();
+			return sha1.ComputeHash(data);
 		}
 
 		public static bool tryDecryptLicense(byte[] source, out License destination, LicenseType licenseType)
@@ -70,11 +70,11 @@ namespace Alvotra.FirmwareManager
 			}
 		}
 
-		public static bool try_decrypt_firmware_header(byte[] hdr, int headerSize, out byte[] dest, DeviceType i)
+		public static bool try_decrypt_firmware_header(byte[] hdr, int headerSize, out byte[] dest, DeviceType deviceType)
 		{
 			dest = null;
 
-			if (i == DeviceType.UNDEFINED)
+			if (deviceType == DeviceType.UNDEFINED)
 			{
 				return false;
 			}
@@ -83,15 +83,15 @@ namespace Alvotra.FirmwareManager
 				return false;
 			}
 
-			if (boot_keys[(byte)i].modulus == null || boot_keys[(byte)i].modulus.Length < 1 || boot_keys[(byte)i].pub == null || boot_keys[(byte)i].pub.Length < 1)
+			if (boot_keys[(byte)deviceType].modulus == null || boot_keys[(byte)deviceType].modulus.Length < 1 || boot_keys[(byte)deviceType].pub == null || boot_keys[(byte)deviceType].pub.Length < 1)
 				return false;
 
 			try
 			{
 				uint[] Key = new uint[RSA_KEY_DIGITS];
 				uint[] Pub = new uint[RSA_KEY_DIGITS];
-				DecryptC.mpConvFromOctetsLE(Key, RSA_KEY_DIGITS, boot_keys[(byte)i].modulus, RSA_KEY_LENGTH);
-				DecryptC.mpConvFromOctetsLE(Pub, RSA_KEY_DIGITS, boot_keys[(byte)i].pub, RSA_PUBLIC_KEY_LENGTH);
+				DecryptC.mpConvFromOctetsLE(Key, RSA_KEY_DIGITS, boot_keys[(byte)deviceType].modulus, RSA_KEY_LENGTH);
+				DecryptC.mpConvFromOctetsLE(Pub, RSA_KEY_DIGITS, boot_keys[(byte)deviceType].pub, RSA_PUBLIC_KEY_LENGTH);
 
 				uint[] Source = new uint[RSA_KEY_DIGITS];
 				DecryptC.mpConvFromOctetsLE(Source, RSA_KEY_DIGITS, hdr, (uint)headerSize);

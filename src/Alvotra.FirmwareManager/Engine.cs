@@ -87,8 +87,7 @@ namespace Alvotra.FirmwareManager
             ParseVersion(ver, out version, out subversion, out build, out revision);
             if (build < 0 || revision < 0) return null;
 
-            var date = new DateTime(2000, 1, 1).Add(new TimeSpan(build * 24L * 60L * 60L * 1000L * 10000L + revision * 2L * 1000L * 10000L));
-            return date;
+            return new DateTime(2000, 1, 1).Add(new TimeSpan(build * 24L * 60L * 60L * 1000L * 10000L + revision * 2L * 1000L * 10000L));
         }
 
         public static AppVer GetLastManagerVersion(string url, bool forMac = false)
@@ -480,7 +479,7 @@ namespace Alvotra.FirmwareManager
 
         public static bool ExistsReleaseNotes()
         {
-            return ExistsReleaseNotes(SelectedFilename, out var str1, out var str2);
+            return ExistsReleaseNotes(SelectedFilename, out var html, out var txt);
         }
 
         public static void ViewReleaseNotes()

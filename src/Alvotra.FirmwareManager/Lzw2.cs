@@ -44,7 +44,7 @@ namespace Alvotra.FirmwareManager
             {
                 while ((inLen > 0) && (queueLen <= (BIT_QUEUE_BITS - 8)))
                 {
-                    bitQueue |= ( (UInt32) (pInBuffer[inIndex++]) ) << ((Byte) (BIT_QUEUE_BITS - 8 - queueLen));
+                    bitQueue |= ( (UInt32) (pInBuffer[inIndex++]) ) << (BIT_QUEUE_BITS - 8 - queueLen);
                     queueLen += 8;
                     inLen--;
                 }
@@ -64,7 +64,7 @@ namespace Alvotra.FirmwareManager
                             {
                                 break;
                             }
-                            temp = (Byte) (bitQueue >> ((Byte) (BIT_QUEUE_BITS - 8)));
+                            temp = (Byte) (bitQueue >> (BIT_QUEUE_BITS - 8));
                             bitQueue = bitQueue << 8;
                             queueLen -= 8;
                             pOutBuffer[outIndex] = temp;
@@ -153,7 +153,7 @@ namespace Alvotra.FirmwareManager
                     case SimpleDecompressState.Extended :
                         if (queueLen < EXTENDED_LENGTH_BITS)
                             break;
-                        length = (Byte) ( (Int32) (bitQueue >> (BIT_QUEUE_BITS - EXTENDED_LENGTH_BITS)) & 0xff );
+                        length = (Byte) ( (bitQueue >> (BIT_QUEUE_BITS - EXTENDED_LENGTH_BITS)) & 0xff );
                         bitQueue = bitQueue << EXTENDED_LENGTH_BITS;
                         queueLen -= EXTENDED_LENGTH_BITS;
                         for (temp = 0; temp < length; temp++)

@@ -186,8 +186,7 @@ namespace Alvotra.FirmwareManager
             btn.Identifier = "X_BTN_SER";
             btn.BezelStyle = NSBezelStyle.RoundRect;
             btn.Hidden = true;
-            NSButton button = btn;
-            button.Activated += delegate (object sender, EventArgs e)
+            btn.Activated += delegate (object sender, EventArgs e)
             {
                 var controller = (NSWindowController)NSStoryboard.FromName("Main", null).InstantiateControllerWithIdentifier("ReportFailureWindowController");
                 controller.Window.BackgroundColor = NSColor.White;
@@ -202,7 +201,7 @@ namespace Alvotra.FirmwareManager
                     if (Engine.ReportFailure(vc.ReportRecord, vc.SendLog, out message))
                     {
                         MessageBox.Show(message, "Information", NSAlertStyle.Informational);
-                        button.Hidden = true;
+                        btn.Hidden = true;
                     }
                     else
                     {
@@ -211,7 +210,7 @@ namespace Alvotra.FirmwareManager
                 }
             };
 
-            return button;
+            return btn;
         }
 
         public static void SetHidden(this NSButton button, bool state)
