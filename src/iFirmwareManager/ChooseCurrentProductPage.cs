@@ -78,13 +78,13 @@ namespace iFirmwareManager
 		
 		private void OnActivated (object sender, EventArgs e)
 		{
-			NSButton self = sender as NSButton;
-			selectedRadio = self;
+			NSButton radio = sender as NSButton;
+			selectedRadio = radio;
 			
 			// не делаем чекнутыми другие радиокнопки
 			foreach (NSView view in View.Subviews)
 			{
-				if (view.Identifier != self.Identifier && view.Identifier.Contains ("X_RB_"))
+				if (view.Identifier != radio.Identifier && view.Identifier.Contains ("X_RB_"))
 				{
 					(view as NSButton).State = NSCellStateValue.Off;
 				}

@@ -120,14 +120,14 @@ namespace iFirmwareManager
 
 			fileName = null;
 
-			int left = 350;
+			int radioY = 350;
 
 
 			NSButton rb1 = new NSButton();
 			rb1.SetButtonType (NSButtonType.Radio);
 			rb1.Tag = 0;
 			rb1.Title = String.Format ("The latest (internet download, version {0}, {1}{2})", firmware.Version, firmware.Released.ToString ("dd.MM.yyyy"), firmware.Mode == FirmwareMode.Test ? ", TEST" : "");
-			rb1.Frame = new CGRect (20, left, 500, 25);
+			rb1.Frame = new CGRect (20, radioY, 500, 25);
 			rb1.Activated += OnActivated;
 			rb1.State = (Engine.FirmwareVersion == Engine.FwVersion.Latest) ? NSCellStateValue.On : NSCellStateValue.Off;
 			rb1.Enabled = Engine.IsInternet;
@@ -135,19 +135,19 @@ namespace iFirmwareManager
 
 			View.AddSubview (rb1);
 
-			left -= 30;
+			radioY -= 30;
 
 			if (rb1.State == NSCellStateValue.On)
 				selectedRadio = rb1;
 
 
 
-			int leftY1 = left;
+			int comboBoxY = radioY;
 			rb1 = new NSButton();
 			rb1.SetButtonType (NSButtonType.Radio);
 			rb1.Tag = 1;
 			rb1.Title = "Previous";
-			rb1.Frame = new CGRect (20, left, 500, 25);
+			rb1.Frame = new CGRect (20, radioY, 500, 25);
 			rb1.Activated += OnActivated;
 			rb1.State = (Engine.FirmwareVersion == Engine.FwVersion.Previous) ? NSCellStateValue.On : NSCellStateValue.Off;
 			rb1.Enabled = true;
@@ -155,7 +155,7 @@ namespace iFirmwareManager
 
 			View.AddSubview (rb1);
 
-			left -= 30;
+			radioY -= 30;
 
 			if (rb1.State == NSCellStateValue.On)
 				selectedRadio = rb1;
@@ -164,7 +164,7 @@ namespace iFirmwareManager
 			rb1.SetButtonType (NSButtonType.Radio);
 			rb1.Tag = 2;
 			rb1.Title = "From file";
-			rb1.Frame = new CGRect (20, left, 500, 25);
+			rb1.Frame = new CGRect (20, radioY, 500, 25);
 			rb1.Activated += OnActivated;
 			rb1.State = (Engine.FirmwareVersion == Engine.FwVersion.FromFile) ? NSCellStateValue.On : NSCellStateValue.Off;
 			rb1.Enabled = true;
@@ -172,13 +172,13 @@ namespace iFirmwareManager
 
 			View.AddSubview (rb1);
 
-			left -= 30;
+			radioY -= 30;
 
 			if (rb1.State == NSCellStateValue.On)
 				selectedRadio = rb1;
 
 			comboBox = new NSComboBox ();
-			comboBox.Frame = new CGRect (160, leftY1, 170, 25);
+			comboBox.Frame = new CGRect (160, comboBoxY, 170, 25);
 			foreach (Firmware fw in Engine.SelectedProduct.Firmware) {
 				if ((Engine.IsInternet || Engine.IsFirmwareOnLocal(fw)) &&
 				    ((fw.Mode == FirmwareMode.Test && ApplicationSettings.Current.FwMangerMode == "test") || fw.Mode != FirmwareMode.Test)) {
@@ -202,7 +202,7 @@ namespace iFirmwareManager
 
 			button = new NSButton ();
 			button.Title = "File";
-			button.Frame = new CGRect (30, left, 70, 25);
+			button.Frame = new CGRect (30, radioY, 70, 25);
 			button.BezelStyle = NSBezelStyle.RoundRect;
 			button.Activated += Button_Click;
 			button.Hidden = true;
@@ -213,11 +213,11 @@ namespace iFirmwareManager
 
 			// View FW Info
 
-			left -= 30;
+			radioY -= 30;
 
-			int i, g;
+			int x, y;
 
-			int x_offset = 20;
+			int y_offset = 20;
 
 			groupBox = new NSBox ();
 			groupBox.Title = "";
@@ -227,10 +227,10 @@ namespace iFirmwareManager
 
 			View.AddSubview (groupBox);
 
-			i = 10;
-			g = 80;
+			x = 10;
+			y = 80;
 			labelFilename = new NSTextField ();
-			labelFilename.Frame = new CGRect (i, g, 150, 20);
+			labelFilename.Frame = new CGRect (x, y, 150, 20);
 			labelFilename.Identifier = "X_LABEL_1";
 			labelFilename.BackgroundColor = NSColor.Control;
 			labelFilename.Bordered = false;
@@ -238,10 +238,10 @@ namespace iFirmwareManager
 			labelFilename.Hidden = true;
 			groupBox.AddSubview (labelFilename);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelVersion = new NSTextField ();
-			labelVersion.Frame = new CGRect (i, g, 170, 20);
+			labelVersion.Frame = new CGRect (x, y, 170, 20);
 			labelVersion.Identifier = "X_LABEL_2";
 			labelVersion.BackgroundColor = NSColor.Control;
 			labelVersion.Bordered = false;
@@ -249,10 +249,10 @@ namespace iFirmwareManager
 			labelVersion.Hidden = true;
 			groupBox.AddSubview (labelVersion);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelBuild = new NSTextField ();
-			labelBuild.Frame = new CGRect (i, g, 150, 20);
+			labelBuild.Frame = new CGRect (x, y, 150, 20);
 			labelBuild.Identifier = "X_LABEL_4";
 			labelBuild.BackgroundColor = NSColor.Control;
 			labelBuild.Bordered = false;
@@ -260,10 +260,10 @@ namespace iFirmwareManager
 			labelBuild.Hidden = true;
 			groupBox.AddSubview (labelBuild);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelReleased = new NSTextField ();
-			labelReleased.Frame = new CGRect (i, g, 150, 20);
+			labelReleased.Frame = new CGRect (x, y, 150, 20);
 			labelReleased.Identifier = "X_LABEL_5";
 			labelReleased.BackgroundColor = NSColor.Control;
 			labelReleased.Bordered = false;
@@ -271,10 +271,10 @@ namespace iFirmwareManager
 			labelReleased.Hidden = true;
 			groupBox.AddSubview (labelReleased);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelSize = new NSTextField ();
-			labelSize.Frame = new CGRect (i, g, 150, 20);
+			labelSize.Frame = new CGRect (x, y, 150, 20);
 			labelSize.Identifier = "X_LABEL_6";
 			labelSize.BackgroundColor = NSColor.Control;
 			labelSize.Bordered = false;
@@ -282,7 +282,7 @@ namespace iFirmwareManager
 			labelSize.Hidden = true;
 			groupBox.AddSubview (labelSize);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			// FW box 2
 
@@ -294,10 +294,10 @@ namespace iFirmwareManager
 
 			View.AddSubview (groupBox2);
 
-			i = 10;
-			g = 80;
+			x = 10;
+			y = 80;
 			labelFilename2 = new NSTextField ();
-			labelFilename2.Frame = new CGRect (i, g, 150, 20);
+			labelFilename2.Frame = new CGRect (x, y, 150, 20);
 			labelFilename2.Identifier = "X_LABEL_10";
 			labelFilename2.BackgroundColor = NSColor.Control;
 			labelFilename2.Bordered = false;
@@ -305,10 +305,10 @@ namespace iFirmwareManager
 			labelFilename2.Hidden = true;
 			groupBox2.AddSubview (labelFilename2);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelVersion2 = new NSTextField ();
-			labelVersion2.Frame = new CGRect (i, g, 170, 20);
+			labelVersion2.Frame = new CGRect (x, y, 170, 20);
 			labelVersion2.Identifier = "X_LABEL_20";
 			labelVersion2.BackgroundColor = NSColor.Control;
 			labelVersion2.Bordered = false;
@@ -316,10 +316,10 @@ namespace iFirmwareManager
 			labelVersion2.Hidden = true;
 			groupBox2.AddSubview (labelVersion2);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelBuild2 = new NSTextField ();
-			labelBuild2.Frame = new CGRect (i, g, 150, 20);
+			labelBuild2.Frame = new CGRect (x, y, 150, 20);
 			labelBuild2.Identifier = "X_LABEL_40";
 			labelBuild2.BackgroundColor = NSColor.Control;
 			labelBuild2.Bordered = false;
@@ -327,10 +327,10 @@ namespace iFirmwareManager
 			labelBuild2.Hidden = true;
 			groupBox2.AddSubview (labelBuild2);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelReleased2 = new NSTextField ();
-			labelReleased2.Frame = new CGRect (i, g, 150, 20);
+			labelReleased2.Frame = new CGRect (x, y, 150, 20);
 			labelReleased2.Identifier = "X_LABEL_50";
 			labelReleased2.BackgroundColor = NSColor.Control;
 			labelReleased2.Bordered = false;
@@ -338,10 +338,10 @@ namespace iFirmwareManager
 			labelReleased2.Hidden = true;
 			groupBox2.AddSubview (labelReleased2);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelSize2 = new NSTextField ();
-			labelSize2.Frame = new CGRect (i, g, 150, 20);
+			labelSize2.Frame = new CGRect (x, y, 150, 20);
 			labelSize2.Identifier = "X_LABEL_60";
 			labelSize2.BackgroundColor = NSColor.Control;
 			labelSize2.Bordered = false;
@@ -349,7 +349,7 @@ namespace iFirmwareManager
 			labelSize2.Hidden = true;
 			groupBox2.AddSubview (labelSize2);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			// FW box 3
 
@@ -361,10 +361,10 @@ namespace iFirmwareManager
 
 			View.AddSubview (groupBox3);
 
-			i = 10;
-			g = 80;
+			x = 10;
+			y = 80;
 			labelFilename3 = new NSTextField ();
-			labelFilename3.Frame = new CGRect (i, g, 150, 20);
+			labelFilename3.Frame = new CGRect (x, y, 150, 20);
 			labelFilename3.Identifier = "X_LABEL_100";
 			labelFilename3.BackgroundColor = NSColor.Control;
 			labelFilename3.Bordered = false;
@@ -372,10 +372,10 @@ namespace iFirmwareManager
 			labelFilename3.Hidden = true;
 			groupBox3.AddSubview (labelFilename3);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelVersion3 = new NSTextField ();
-			labelVersion3.Frame = new CGRect (i, g, 170, 20);
+			labelVersion3.Frame = new CGRect (x, y, 170, 20);
 			labelVersion3.Identifier = "X_LABEL_200";
 			labelVersion3.BackgroundColor = NSColor.Control;
 			labelVersion3.Bordered = false;
@@ -383,10 +383,10 @@ namespace iFirmwareManager
 			labelVersion3.Hidden = true;
 			groupBox3.AddSubview (labelVersion3);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelBuild3 = new NSTextField ();
-			labelBuild3.Frame = new CGRect (i, g, 150, 20);
+			labelBuild3.Frame = new CGRect (x, y, 150, 20);
 			labelBuild3.Identifier = "X_LABEL_400";
 			labelBuild3.BackgroundColor = NSColor.Control;
 			labelBuild3.Bordered = false;
@@ -394,10 +394,10 @@ namespace iFirmwareManager
 			labelBuild3.Hidden = true;
 			groupBox3.AddSubview (labelBuild3);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelReleased3 = new NSTextField ();
-			labelReleased3.Frame = new CGRect (i, g, 150, 20);
+			labelReleased3.Frame = new CGRect (x, y, 150, 20);
 			labelReleased3.Identifier = "X_LABEL_500";
 			labelReleased3.BackgroundColor = NSColor.Control;
 			labelReleased3.Bordered = false;
@@ -405,10 +405,10 @@ namespace iFirmwareManager
 			labelReleased3.Hidden = true;
 			groupBox3.AddSubview (labelReleased3);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelSize3 = new NSTextField ();
-			labelSize3.Frame = new CGRect (i, g, 150, 20);
+			labelSize3.Frame = new CGRect (x, y, 150, 20);
 			labelSize3.Identifier = "X_LABEL_600";
 			labelSize3.BackgroundColor = NSColor.Control;
 			labelSize3.Bordered = false;
@@ -416,7 +416,7 @@ namespace iFirmwareManager
 			labelSize3.Hidden = true;
 			groupBox3.AddSubview (labelSize3);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			// CU 15 - group box 4
 
@@ -428,10 +428,10 @@ namespace iFirmwareManager
 
 			View.AddSubview (groupBox4);
 
-			i = 10;
-			g = 80;
+			x = 10;
+			y = 80;
 			labelFilename4 = new NSTextField ();
-			labelFilename4.Frame = new CGRect (i, g, 150, 20);
+			labelFilename4.Frame = new CGRect (x, y, 150, 20);
 			labelFilename4.Identifier = "X_LABEL_1100";
 			labelFilename4.BackgroundColor = NSColor.Control;
 			labelFilename4.Bordered = false;
@@ -439,10 +439,10 @@ namespace iFirmwareManager
 			labelFilename4.Hidden = true;
 			groupBox4.AddSubview (labelFilename4);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelVersion4 = new NSTextField ();
-			labelVersion4.Frame = new CGRect (i, g, 170, 20);
+			labelVersion4.Frame = new CGRect (x, y, 170, 20);
 			labelVersion4.Identifier = "X_LABEL_1200";
 			labelVersion4.BackgroundColor = NSColor.Control;
 			labelVersion4.Bordered = false;
@@ -450,10 +450,10 @@ namespace iFirmwareManager
 			labelVersion4.Hidden = true;
 			groupBox4.AddSubview (labelVersion4);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelBuild4 = new NSTextField ();
-			labelBuild4.Frame = new CGRect (i, g, 150, 20);
+			labelBuild4.Frame = new CGRect (x, y, 150, 20);
 			labelBuild4.Identifier = "X_LABEL_1400";
 			labelBuild4.BackgroundColor = NSColor.Control;
 			labelBuild4.Bordered = false;
@@ -461,10 +461,10 @@ namespace iFirmwareManager
 			labelBuild4.Hidden = true;
 			groupBox4.AddSubview (labelBuild4);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelReleased4 = new NSTextField ();
-			labelReleased4.Frame = new CGRect (i, g, 150, 20);
+			labelReleased4.Frame = new CGRect (x, y, 150, 20);
 			labelReleased4.Identifier = "X_LABEL_1500";
 			labelReleased4.BackgroundColor = NSColor.Control;
 			labelReleased4.Bordered = false;
@@ -472,10 +472,10 @@ namespace iFirmwareManager
 			labelReleased4.Hidden = true;
 			groupBox4.AddSubview (labelReleased4);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			labelSize4 = new NSTextField ();
-			labelSize4.Frame = new CGRect (i, g, 150, 20);
+			labelSize4.Frame = new CGRect (x, y, 150, 20);
 			labelSize4.Identifier = "X_LABEL_1600";
 			labelSize4.BackgroundColor = NSColor.Control;
 			labelSize4.Bordered = false;
@@ -483,7 +483,7 @@ namespace iFirmwareManager
 			labelSize4.Hidden = true;
 			groupBox4.AddSubview (labelSize4);
 
-			g -= x_offset;
+			y -= y_offset;
 
 			releaseNotesButton = new NSButton ();
 			releaseNotesButton.Title = "Release notes";

@@ -113,8 +113,8 @@ namespace iFirmwareManager
 
                 y -= 20;
 
-                int infoColumn1Left = 30;
-                int infoColumn2Left = 270;
+                int infoLeft = 30;
+                int infoTop = 270;
                 int infoOffset = 20;
 
                 groupBox = new NSBox();
@@ -126,47 +126,47 @@ namespace iFirmwareManager
 
                 product = new NSTextField();
                 product.StringValue = string.Format("Product: {0}", license != null ? license.product : "Unknown product");
-                product.Frame = new CGRect(infoColumn1Left, infoColumn2Left, 150, 20);
+                product.Frame = new CGRect(infoLeft, infoTop, 150, 20);
                 product.Identifier = "X_LABEL_20";
                 product.BackgroundColor = NSColor.Control;
                 product.Bordered = false;
                 product.Selectable = false;
                 product.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
                 View.AddSubview(product);
-                infoColumn2Left -= infoOffset;
+                infoTop -= infoOffset;
 
                 model = new NSTextField();
                 model.StringValue = string.Format("Model: {0}", license != null ? license.description : string.Empty);
-                model.Frame = new CGRect(infoColumn1Left, infoColumn2Left, 150, 20);
+                model.Frame = new CGRect(infoLeft, infoTop, 150, 20);
                 model.Identifier = "X_LABEL_21";
                 model.BackgroundColor = NSColor.Control;
                 model.Bordered = false;
                 model.Selectable = false;
                 model.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
                 View.AddSubview(model);
-                infoColumn2Left -= infoOffset;
+                infoTop -= infoOffset;
 
                 serial = new NSTextField();
                 serial.StringValue = string.Format("Serial: {0}", license != null ? license.serial : string.Empty);
-                serial.Frame = new CGRect(infoColumn1Left, infoColumn2Left, 150, 20);
+                serial.Frame = new CGRect(infoLeft, infoTop, 150, 20);
                 serial.Identifier = "X_LABEL_22";
                 serial.BackgroundColor = NSColor.Control;
                 serial.Bordered = false;
                 serial.Selectable = false;
                 serial.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
                 View.AddSubview(serial);
-                infoColumn2Left -= infoOffset;
+                infoTop -= infoOffset;
 
                 owner = new NSTextField();
                 owner.StringValue = string.Format("Owner: {0}", license != null ? license.owner : string.Empty);
-                owner.Frame = new CGRect(infoColumn1Left, infoColumn2Left, 150, 20);
+                owner.Frame = new CGRect(infoLeft, infoTop, 150, 20);
                 owner.Identifier = "X_LABEL_23";
                 owner.BackgroundColor = NSColor.Control;
                 owner.Bordered = false;
                 owner.Selectable = false;
                 owner.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
                 View.AddSubview(owner);
-                infoColumn2Left -= infoOffset;
+                infoTop -= infoOffset;
             }
         }
 

@@ -65,7 +65,7 @@ namespace iFirmwareManager
 
                 int y = 350;
                 int x = 20;
-                int positionY = 20;
+                int stepY = 20;
 
                 NSTextField label = new NSTextField();
                 label.StringValue = "1. Disconnect both handsets.";
@@ -76,7 +76,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
 
                 label = new NSTextField();
                 label.StringValue = "2. Remove both jumpers from the batteries.";
@@ -87,7 +87,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
 
                 label = new NSTextField();
                 label.StringValue =
@@ -99,7 +99,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
 
                 label = new NSTextField();
                 label.StringValue = "4. Connect a multipurpose USB connector to the left-hand handset "
@@ -111,7 +111,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
 
                 label = new NSTextField();
                 label.StringValue = 
@@ -123,7 +123,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
 
                 label = new NSTextField();
                 label.StringValue = 
@@ -135,7 +135,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
 
                 label = new NSTextField();
                 label.StringValue = "7. Connect the right-hand handset on the head.";
@@ -146,7 +146,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
                 
                 label = new NSTextField();
                 label.StringValue = "8. Connect the battery jumper on side with multipurpose USB connector, " +
@@ -158,7 +158,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
 
                 label = new NSTextField();
                 label.StringValue = "9. Connect PC and multipurpose USB connector with USB cable.";
@@ -169,7 +169,7 @@ namespace iFirmwareManager
                 label.Selectable = false;
                 View.AddSubview(label);
 
-                y -= positionY;
+                y -= stepY;
             }
         }
 

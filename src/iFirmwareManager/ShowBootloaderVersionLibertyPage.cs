@@ -46,8 +46,7 @@ namespace iFirmwareManager
         {
             Alvotra.FirmwareManager.PageTools.RemoveAllDynamicControls(this);
 
-            var versionString = EngineMac.CurrentVersion(2);
-            LabelVersion.StringValue = $"Version {versionString}";
+            LabelVersion.StringValue = $"Version {EngineMac.CurrentVersion(2)}";
             LabelPageHeader.StringValue = "CCR Liberty bootloader version";
 
             if (Alvotra.FirmwareManager.Engine.SelectedProduct == null) {
@@ -265,7 +264,7 @@ namespace iFirmwareManager
                         Alvotra.FirmwareManager.DeviceType unused;
                         ComPortTools.SelectComPort(ComPortTools.Uploader, out unused);
                     }
-                    (ParentViewController as TabViewController).SelectedTabViewItemIndex = 22;
+                    (ParentViewController as TabViewController).SelectedTabViewItemIndex = (nint)PageType.ShowBootloaderVersionLiberty;
                     ShowAll();
                     return;
                 }

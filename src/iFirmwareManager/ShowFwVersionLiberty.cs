@@ -91,7 +91,7 @@ namespace iFirmwareManager
             Logger.InfoFormat(78146, "Extracted firmware {0}: {1}.{2}.{3}, timestamp: {4}, size: {5} B", new FileInfo(fileNameHs).Name, headerHs.Major,
                 headerHs.Minor, headerHs.Build, headerHs.Released.GetFwDateTime(), headerHs.Size.ToString("N0"));
 
-            var topY = 40;
+            var buttonX = 40;
 
             ShowBothFirmwares(headerCu, sizeCu, headerHs, sizeHs);
 
@@ -103,7 +103,7 @@ namespace iFirmwareManager
 
             var releaseNotesButton = new NSButton();
             releaseNotesButton.Title = "Release notes";
-            releaseNotesButton.Frame = new CGRect(topY, 100, 95, 26);
+            releaseNotesButton.Frame = new CGRect(buttonX, 100, 95, 26);
             releaseNotesButton.BezelStyle = NSBezelStyle.RoundRect;
             releaseNotesButton.Activated += ReleaseNotesButton_Click;
             releaseNotesButton.Enabled = Engine.ExistsReleaseNotes();

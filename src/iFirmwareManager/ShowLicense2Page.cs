@@ -60,8 +60,8 @@ namespace iFirmwareManager
 				return;
 			}
 
-			int iTop1 = 30;
-			int iTop2 = 330;
+			int iLeft = 30;
+			int iTop = 330;
 			int heigth = 20;
 			
 			var group = new NSBox();
@@ -72,47 +72,47 @@ namespace iFirmwareManager
 			
 			var label = new NSTextField();
 			label.StringValue = string.Format("Product: {0}", licenseFile1.product);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_20";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
 			label.Selectable = false;
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Model: {0}", licenseFile1.description);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_21";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
 			label.Selectable = false;
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Serial: {0}", licenseFile1.serial);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_22";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
 			label.Selectable = false;
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Owner: {0}", licenseFile1.owner);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_23";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
 			label.Selectable = false;
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			Logger.InfoFormat("License in the device: {0} ({1}), serial: {2}, owner: {3}",
 			                  licenseFile1.product,

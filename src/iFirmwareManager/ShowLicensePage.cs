@@ -77,8 +77,8 @@ namespace iFirmwareManager
 				};
 			}
 
-			int iTop1 = 30;
-			int iTop2 = 330;
+			int iLeft = 30;
+			int iTop = 330;
 			int heigth = 20;
 			
 			var group = new NSBox();
@@ -90,7 +90,7 @@ namespace iFirmwareManager
 			
 			var label = new NSTextField();
 			label.StringValue = string.Format("Product: {0}", licenseFile != null ? licenseFile.product : "Unknown product");
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_10";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -98,13 +98,13 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Model: {0}",
 			                                  licenseFile != null ? licenseFile.description.TrimDesc() :
 			                                  string.Empty);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_11";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -112,11 +112,11 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Serial: {0}", licenseFile != null ? licenseFile.serial : string.Empty);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_12";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -124,11 +124,11 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Owner: {0}", licenseFile != null ? licenseFile.owner : string.Empty);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_13";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -136,10 +136,10 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 
-			iTop1 = 320;
-			iTop2 = 330;
+			iLeft = 320;
+			iTop = 330;
 			
 			group = new NSBox();
 			group.Title = "License in the device";
@@ -150,7 +150,7 @@ namespace iFirmwareManager
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Product: {0}", licenseFile1.product);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_20";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -158,11 +158,11 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Model: {0}", licenseFile1.description);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_21";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -170,11 +170,11 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Serial: {0}", licenseFile1.serial);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_22";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -182,11 +182,11 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			label = new NSTextField();
 			label.StringValue = string.Format("Owner: {0}", licenseFile1.owner);
-			label.Frame = new CGRect(iTop1, iTop2, 150, 20);
+			label.Frame = new CGRect(iLeft, iTop, 150, 20);
 			label.Identifier = "X_LABEL_23";
 			label.BackgroundColor = NSColor.Control;
 			label.Bordered = false;
@@ -194,7 +194,7 @@ namespace iFirmwareManager
 			label.Hidden = string.IsNullOrEmpty(Engine.SelectedLicense);
 			View.AddSubview(label);
 			
-			iTop2 -= heigth;
+			iTop -= heigth;
 			
 			Logger.InfoFormat("Selected license: {0} {1}, serial: {2}, owner: {3}",
 			                  licenseFile.product,

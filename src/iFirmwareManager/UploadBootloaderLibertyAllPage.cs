@@ -343,8 +343,8 @@ namespace iFirmwareManager
             Thread.Sleep(5000);
             bool ok = false;
 
-            DateTime timeout = DateTime.Now;
-            while (DateTime.Now - timeout < new TimeSpan(0, 3, 0))
+            DateTime start = DateTime.Now;
+            while (DateTime.Now - start < new TimeSpan(0, 3, 0))
             {
                 DeviceType type;
                 if ((nextWorker != null) || ComPortTools.SelectComPort(ComPortTools.Uploader, out type))
@@ -473,9 +473,8 @@ namespace iFirmwareManager
             // HS2
             if (Engine.LibertyDeviceInfo.Hs2 != null)
             {
-                string hsStr = "HS2";
                 xLabel = new NSTextField();
-                xLabel.StringValue = $"CCR {hsStr}:";
+                xLabel.StringValue = "CCR HS2:";
                 xLabel.Frame = new CGRect(20, yText, 100, 20);
                 xLabel.Identifier = "X_LABEL_2";
                 xLabel.BackgroundColor = NSColor.Control;

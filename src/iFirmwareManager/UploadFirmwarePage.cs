@@ -166,7 +166,7 @@ namespace iFirmwareManager
 			try
 			{
 				var bw = sender as WriteBackgroundWorker;
-				this.progressBar.DoubleValue = (double)e.ProgressPercentage;
+				this.progressBar.DoubleValue = e.ProgressPercentage;
 
 				if (bw.BytesToSend == 0)
 				{

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using Alvotra.FirmwareManager;
+using Alvotra.FirmwareManager.Core.Communication;
 using Foundation;
 using AppKit;
 using CoreGraphics;
@@ -124,7 +125,7 @@ namespace iFirmwareManager
             // Multiple
             if (Engine.LibertyMultipleUpload.HasValue)
             {
-                if ((int)Engine.LibertyMultipleUpload.Value > 1)
+                if (Engine.LibertyMultipleUpload.Value > LibertyMultipleUploadType.OneHandset)
                 {
                     ComPortTools.Uploader.EnableRouting("1.0");
                     Engine.SelectAction(Engine.Action.WriteFirmwareLibertyHs);
@@ -334,13 +335,13 @@ namespace iFirmwareManager
 
             var startY = 350;
 
-            var cuLabelHs1 = new NSTextField();
-            cuLabelHs1.StringValue = "CCR HS1:";
-            cuLabelHs1.Frame = new CGRect(20, startY, 100, 20);
-            cuLabelHs1.Identifier = "X_LABEL_1";
-            cuLabelHs1.BackgroundColor = NSColor.Control;
-            cuLabelHs1.Bordered = false;
-            this.View.AddSubview(cuLabelHs1);
+            var labelHs1 = new NSTextField();
+            labelHs1.StringValue = "CCR HS1:";
+            labelHs1.Frame = new CGRect(20, startY, 100, 20);
+            labelHs1.Identifier = "X_LABEL_1";
+            labelHs1.BackgroundColor = NSColor.Control;
+            labelHs1.Bordered = false;
+            this.View.AddSubview(labelHs1);
 
             progressBar1 = new NSProgressIndicator(
                      new CGRect(130, startY, 540, 30))
@@ -379,13 +380,13 @@ namespace iFirmwareManager
 
             if (Engine.LibertyDeviceInfo.Hs2 != null)
             {
-                var cuLabelHs2 = new NSTextField();
-                cuLabelHs2.StringValue = "CCR HS2:";
-                cuLabelHs2.Frame = new CGRect(20, startY, 100, 20);
-                cuLabelHs2.Identifier = "X_LABEL_2";
-                cuLabelHs2.BackgroundColor = NSColor.Control;
-                cuLabelHs2.Bordered = false;
-                this.View.AddSubview(cuLabelHs2);
+                var labelHs2 = new NSTextField();
+                labelHs2.StringValue = "CCR HS2:";
+                labelHs2.Frame = new CGRect(20, startY, 100, 20);
+                labelHs2.Identifier = "X_LABEL_2";
+                labelHs2.BackgroundColor = NSColor.Control;
+                labelHs2.Bordered = false;
+                this.View.AddSubview(labelHs2);
 
                 progressBar2 = new NSProgressIndicator(
                          new CGRect(130, startY, 540, 30))
@@ -425,13 +426,13 @@ namespace iFirmwareManager
 
             if (Engine.LibertyDeviceInfo.Cu2 != null)
             {
-                var cuLabelCu = new NSTextField();
-                cuLabelCu.StringValue = "CCR CU2:";
-                cuLabelCu.Frame = new CGRect(20, startY, 100, 20);
-                cuLabelCu.Identifier = "X_LABEL_3";
-                cuLabelCu.BackgroundColor = NSColor.Control;
-                cuLabelCu.Bordered = false;
-                this.View.AddSubview(cuLabelCu);
+                var labelCu2 = new NSTextField();
+                labelCu2.StringValue = "CCR CU2:";
+                labelCu2.Frame = new CGRect(20, startY, 100, 20);
+                labelCu2.Identifier = "X_LABEL_3";
+                labelCu2.BackgroundColor = NSColor.Control;
+                labelCu2.Bordered = false;
+                this.View.AddSubview(labelCu2);
 
                 progressBar3 = new NSProgressIndicator(
                          new CGRect(130, startY, 540, 30))
@@ -469,13 +470,13 @@ namespace iFirmwareManager
                 startY -= 40;
             }
 
-            var cuLabelCu1 = new NSTextField();
-            cuLabelCu1.StringValue = "CCR CU1:";
-            cuLabelCu1.Frame = new CGRect(20, startY, 150, 20);
-            cuLabelCu1.Identifier = "X_LABEL_4";
-            cuLabelCu1.BackgroundColor = NSColor.Control;
-            cuLabelCu1.Bordered = false;
-            this.View.AddSubview(cuLabelCu1);
+            var labelCu1 = new NSTextField();
+            labelCu1.StringValue = "CCR CU1:";
+            labelCu1.Frame = new CGRect(20, startY, 150, 20);
+            labelCu1.Identifier = "X_LABEL_4";
+            labelCu1.BackgroundColor = NSColor.Control;
+            labelCu1.Bordered = false;
+            this.View.AddSubview(labelCu1);
 
             progressBar4 = new NSProgressIndicator(
                     new CGRect(130, startY, 540, 30))

@@ -4,6 +4,7 @@ using System.Threading;
 using AppKit;
 using CoreGraphics;
 using Alvotra.FirmwareManager;
+using Alvotra.FirmwareManager.Core.Communication;
 using Foundation;
 
 namespace iFirmwareManager
@@ -194,7 +195,7 @@ namespace iFirmwareManager
                 {
                     if (Engine.LibertyMultipleUpload.HasValue)
                     {
-                        if ((int)Engine.LibertyMultipleUpload.Value > 0)
+                        if (Engine.LibertyMultipleUpload.Value > LibertyMultipleUploadType.Off)
                         {
                             ComPortTools.Uploader.EnableRouting("1");
                         }
@@ -285,7 +286,7 @@ namespace iFirmwareManager
                 {
                     if (Engine.LibertyMultipleUpload.HasValue)
                     {
-                        if ((int)Engine.LibertyMultipleUpload.Value > 0)
+                        if (Engine.LibertyMultipleUpload.Value > LibertyMultipleUploadType.Off)
                         {
                             ComPortTools.Uploader.EnableRouting("1.0");
                         }

@@ -221,7 +221,7 @@ namespace iFirmwareManager
                     else
                     {
                         Engine.SelectAction(Engine.Action.WriteFirmwareLibertyCu);
-                        tabVC.SelectedTabViewItemIndex = Engine.LibertyMultipleUpload > 0 ? (nint)PageType.UploadLibertySecondSideInit : (nint)PageType.ConnectLiberty2;
+                        tabVC.SelectedTabViewItemIndex = Engine.LibertyMultipleUpload > LibertyMultipleUploadType.Off ? (nint)PageType.UploadLibertySecondSideInit : (nint)PageType.ConnectLiberty2;
                         break;
                     }
                     break;
