@@ -98,7 +98,7 @@ namespace Alvotra.FirmwareManager
                 {
                     appVersion = new AppVer() { Version = string.Empty, Description = string.Empty, Name = string.Empty };
                     Logger.InfoFormat(77722, "Download file {0}", url);
-                    var webClient = new WebClient();
+                    using var webClient = new WebClient();
                     webClient.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                     byte[] data = webClient.DownloadData(url);
                     Logger.Info(77723, "OK");
@@ -193,7 +193,7 @@ namespace Alvotra.FirmwareManager
             try
             {
                 Logger.InfoFormat(77727, "Download file {0} from {1}", productsFilename, productsUrl);
-                var webClient = new WebClient();
+                using var webClient = new WebClient();
                 webClient.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 string str = webClient.DownloadString(productsUrl);
                 using (StreamWriter writer = File.CreateText(Path.Combine(CfgPath, productsFilename)))
@@ -489,8 +489,8 @@ namespace Alvotra.FirmwareManager
             try
             {
                 if (!string.IsNullOrEmpty(html))
-                    Process.Start("open", html);
-                else if (!string.IsNullOrEmpty(txt)) Process.Start("open", txt);
+                    Process.Start("open", new[] { html });
+                else if (!string.IsNullOrEmpty(txt)) Process.Start("open", new[] { txt });
             }
             catch (Exception ex)
             {
@@ -711,7 +711,8 @@ namespace Alvotra.FirmwareManager
                     foreach (var subdir in dirs)
                     {
                         string tempPath = Path.Combine(destDirName, subdir.Name);
-                        DirectoryCopy(subdir.FullName, tempPath, copySubDirs);
+                        if (!DirectoryCopy(subdir.FullName, tempPath, copySubDirs))
+                            return false;
                     }
                 }
 
@@ -788,7 +789,7 @@ namespace Alvotra.FirmwareManager
                                 zipStream.Flush();
                                 compressedReportStream.Flush();
                                 zipStream.Close();
-                                rec.LogRaw = compressedReportStream.GetBuffer();
+                                rec.LogRaw = compressedReportStream.ToArray();
                             }
                         }
                     }

@@ -565,7 +565,7 @@ namespace Alvotra.FirmwareManager
         {
             _resentPackets = 0;
 
-            var stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+            using var stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
 
             ReadLicense(worker, out var fileBuf);
 
@@ -706,7 +706,7 @@ namespace Alvotra.FirmwareManager
 
             bprot.Marshal(infoBytes, out BPROT_STATUSINFO info);
 
-            var stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+            using var stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
 
             int size = (int)(info.flen > 0 ? info.flen : info.flash_size);
             worker?.Report(0, size, 0);

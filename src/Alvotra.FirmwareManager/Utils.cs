@@ -323,6 +323,7 @@ namespace Alvotra.FirmwareManager
 
                 if (null == response || !response.ResponseUri.Equals(uri))
                 {
+                    response?.Close();
                     return false;
                 }
                 using (response)

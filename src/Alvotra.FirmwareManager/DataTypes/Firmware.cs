@@ -54,11 +54,11 @@ namespace Alvotra.FirmwareManager
             {
                 if (Released.TimeOfDay.Ticks == 0)
                 {
-                    return Released.ToString("yyyy-MM-dd");
+                    return Released.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    return Released.ToString("yyyy-MM-dd HH:mm");
+                    return Released.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
 
