@@ -792,6 +792,8 @@ namespace iFirmwareManager
 					if (groupBox.Hidden) {
 						// CU 1.5 is only FW in first group box
 						groupBox4.Frame = new CoreGraphics.CGRect (180, groupBox4.Frame.Location.Y, groupBox4.Frame.Width, groupBox4.Frame.Height);
+					} else {
+						groupBox4.Frame = new CoreGraphics.CGRect (380, groupBox4.Frame.Location.Y, groupBox4.Frame.Width, groupBox4.Frame.Height);
 					}
 				}
 

@@ -48,7 +48,10 @@ namespace iFirmwareManager
             {
                 ComPortTools.Uploader.DisableRouting();
                 if (!ComPortTools.Uploader.GetStatusInfo(out reply))
+                {
+                    ComPortTools.Uploader.ClosePort();
                     return;
+                }
                 ComPortTools.Uploader.ClosePort();
             }
             catch (Exception ex)

@@ -503,7 +503,7 @@ namespace iFirmwareManager
                 this.View.AddSubview(label2);
 
                 result2 = new NSTextField(new CGRect(500, yText, 160, 20));
-                result2.Identifier = "X_RESULT_1";
+                result2.Identifier = "X_RESULT_2";
                 result2.BackgroundColor = NSColor.Control;
                 result2.Bordered = false;
                 result2.Selectable = false;

@@ -224,6 +224,7 @@ namespace iFirmwareManager
                     PageTools.SetStringValue(resultText, "No connection (" + deviceTypeStr + ")");
                     PageTools.SetTextColor(resultText, NSColor.Red);
                     Logger.ErrorFormat(81036, "{0}", PageTools.GetStringValue(resultText));
+                    ComPortTools.Uploader.ClosePort();
                     ComPortTools.ErrorFlag = true;
                     PageTools.SetEnabled(NextButton, true);
                     return;
@@ -413,7 +414,7 @@ namespace iFirmwareManager
                 this.View.AddSubview(label2);
 
                 result2 = new NSTextField(new CGRect(550, startY, 100, 20));
-                result2.Identifier = "X_RESULT_1";
+                result2.Identifier = "X_RESULT_2";
                 result2.BackgroundColor = NSColor.Control;
                 result2.Bordered = false;
                 result2.Selectable = false;
